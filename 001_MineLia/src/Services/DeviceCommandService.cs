@@ -533,7 +533,7 @@ public class DeviceCommandService : IDisposable
             if (total - paid > 0)
             {
                 var payment = Payment.CreateBuilder()
-                    .PaymentMode(PaymentMode.Cash)
+                    .PaymentMode(0) // cash
                     .Amount(decimal.Parse(statusResponse.ResponseData[5]))
                     .Build();
 
@@ -772,7 +772,7 @@ public class DeviceCommandService : IDisposable
                     decimal.Parse(statusResponse.ResponseData[5]) : decimal.Parse(statusResponse.ResponseData[2]);
 
                 var payment = Payment.CreateBuilder()
-                    .PaymentMode(PaymentMode.Cash)
+                    .PaymentMode(0) // cash
                     .Amount(total)
                     .Build();
 

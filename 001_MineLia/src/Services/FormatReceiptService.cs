@@ -242,7 +242,7 @@ public static partial class FormatReceiptService
         var value = allocation.DiscountApplication.Value;
         return value.DiscountType switch
         {
-            DiscountApplicationType.Percentage =>
+            DiscountValueType.Percentage =>
                 Math.Round(baseAmount * value.Percentage!.Value / 100M, 2, MidpointRounding.AwayFromZero),
             _ => value.Amount!.Value
         };

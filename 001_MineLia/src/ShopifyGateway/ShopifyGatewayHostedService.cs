@@ -84,7 +84,7 @@ public sealed class ShopifyGatewayHostedService : IHostedService
     {
         // Authorization is not watched directly; a change in the cloud phase stands in as the
         // trigger for re-reading IsDeviceAuthorized.
-        if (e.PropertyName == nameof(CloudStateService.Phase))
+        if (e.PropertyName == nameof(CloudState.Phase))
             Evaluate();
     }
 

@@ -17,6 +17,7 @@ public sealed class CloudBridgeCoordinator : IDisposable
     private readonly CloudPairingService _pairing;
     private readonly CloudPairingApiService _api;
     private readonly CloudConnectionService _connection;
+    private readonly DeviceStateService _deviceState;
     private readonly ILogger<CloudBridgeCoordinator> _logger;
 
     public CloudBridgeCoordinator(
@@ -24,15 +25,19 @@ public sealed class CloudBridgeCoordinator : IDisposable
         CloudPairingService pairing,
         CloudPairingApiService api,
         CloudConnectionService connection,
+        DeviceStateService deviceState,
         ILogger<CloudBridgeCoordinator> logger)
     {
         _tokenStore = tokenStore;
         _pairing = pairing;
         _api = api;
         _connection = connection;
+        _deviceState = deviceState;
         _logger = logger;
 
         _connection.DeviceRevoked += OnDeviceRevoked;
+        _deviceState.DeviceState.PropertyChanged += OnDeviceConnectionChanged;
+        _pairing.PairingStatusChanged += OnPairingStatusChanged;
     }
 
     public CloudPhase Phase { get; private set; } = CloudPhase.Idle;
@@ -167,13 +172,13 @@ public sealed class CloudBridgeCoordinator : IDisposable
     {
         var status = await _api.GetBridgeHandoverStatusAsync(requestId, cancellationToken);
 
-        // Approving and Completed are treated alike: tokens mean success. Without tokens the user
+        // Approved and Consumed are treated alike: tokens mean success. Without tokens the user
         // is sent back to consent. Statuses not listed leave the phase as it is, so polling
         // continues.
         switch (status.ParsedStatus)
         {
-            case BridgeHandoverStatus.Approving:
-            case BridgeHandoverStatus.Completed:
+            case BridgeHandoverStatus.Approved:
+            case BridgeHandoverStatus.Consumed:
                 if (status.Authentication is not null)
                 {
                     await _tokenStore.SaveAsync(serialNumber, status.Authentication);
@@ -190,7 +195,7 @@ public sealed class CloudBridgeCoordinator : IDisposable
                 }
                 break;
 
-            case BridgeHandoverStatus.Declined:
+            case BridgeHandoverStatus.Rejected:
             case BridgeHandoverStatus.Expired:
                 ActiveHandover = null;
                 SetPhase(CloudPhase.NeedsHandoverConsent);
@@ -221,6 +226,54 @@ public sealed class CloudBridgeCoordinator : IDisposable
         }
     }
 
+    /// <summary>
+    /// Each register that connects has its cloud phase evaluated.
+    /// </summary>
+    private void OnDeviceConnectionChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(DeviceState.IsConnected))
+            return;
+
+        if (_deviceState.DeviceState.IsConnected && _deviceState.DeviceState.DeviceData is { DeviceSerialNumber: { Length: > 0 } serial })
+            _ = EvaluateAsync(serial);
+        else
+            Reset();
+    }
+
+    /// <summary>
+    /// A pairing by code stores a session while the phase still asks for a code; evaluating again
+    /// moves on to it.
+    /// </summary>
+    private void OnPairingStatusChanged(object? sender, EventArgs e)
+    {
+        if (_pairing.IsDevicePaired
+            && Phase is CloudPhase.NeedsPairingCode or CloudPhase.Hidden
+            && _deviceState.DeviceState.DeviceData is { DeviceSerialNumber: { Length: > 0 } serial })
+        {
+            _ = EvaluateAsync(serial);
+        }
+    }
+
+    /// <summary>
+    /// Starts the hub session of the connected register; the phase is Connected once it is up.
+    /// </summary>
+    private async Task StartSessionAsync()
+    {
+        if (_deviceState.DeviceState.DeviceData is not { DeviceSerialNumber: { Length: > 0 } serial })
+            return;
+
+        try
+        {
+            await _connection.StartAsync(serial);
+            if (Phase == CloudPhase.Connecting && _connection.IsConnected)
+                SetPhase(CloudPhase.Connected);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Cloud session start failed for {Serial}", serial);
+        }
+    }
+
     private void SetPhase(CloudPhase phase)
     {
         // The guard prevents duplicate PhaseChanged events, for example when Reset runs while
@@ -231,12 +284,18 @@ public sealed class CloudBridgeCoordinator : IDisposable
         }
 
         Phase = phase;
+        _deviceState.CloudState.Phase = phase;
         PhaseChanged?.Invoke(this, phase);
+
+        if (phase == CloudPhase.Connecting)
+            _ = StartSessionAsync();
     }
 
     public void Dispose()
     {
         _connection.DeviceRevoked -= OnDeviceRevoked;
+        _deviceState.DeviceState.PropertyChanged -= OnDeviceConnectionChanged;
+        _pairing.PairingStatusChanged -= OnPairingStatusChanged;
         GC.SuppressFinalize(this);
     }
 }

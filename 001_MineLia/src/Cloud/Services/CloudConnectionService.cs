@@ -152,6 +152,9 @@ public partial class CloudConnectionService : IAsyncDisposable
             _logger.LogInformation(
                 "CloudConnectionService: hub connected for {Serial}",
                 deviceSerialNumber);
+            // The first connect raises no Reconnected, so listeners such as the receipt reporting
+            // are told here.
+            ConnectionStateChanged?.Invoke(this, HubConnectionState.Connected);
         }
         catch (OperationCanceledException)
         {
@@ -541,6 +544,50 @@ public partial class CloudConnectionService : IAsyncDisposable
         }
 
         return tokens?.AccessToken;
+    }
+
+    /// <summary>
+    /// Exchanges the stored refresh token for a new session and persists it. One refresh runs at a
+    /// time, bounded by RefreshHttpTimeout; true when new tokens were saved.
+    /// </summary>
+    private async Task<bool> RefreshSessionAsync(CancellationToken cancellationToken)
+    {
+        var serial = _currentDeviceSerialNumber;
+        if (string.IsNullOrWhiteSpace(serial))
+        {
+            return false;
+        }
+
+        await _refreshSemaphore.WaitAsync(cancellationToken);
+        try
+        {
+            var tokens = await _tokenStore.LoadAsync(serial);
+            if (tokens is null)
+            {
+                return false;
+            }
+
+            // A caller that waited on the semaphore finds the session another caller refreshed.
+            if (DateTime.UtcNow < tokens.AccessTokenExpiresAtUtc - AccessTokenRefreshSkew)
+            {
+                return true;
+            }
+
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeout.CancelAfter(RefreshHttpTimeout);
+            var authentication = await _cloudPairingApiService.RefreshPointOfSaleRegisterSessionAsync(tokens.RefreshToken, timeout.Token);
+            await _tokenStore.SaveAsync(serial, authentication);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "CloudConnectionService: session refresh failed for {Serial}", serial);
+            return false;
+        }
+        finally
+        {
+            _refreshSemaphore.Release();
+        }
     }
 
     /// <summary>

@@ -106,6 +106,44 @@ public sealed partial class DeviceLicenseService : ObservableObject
     }
 
     /// <summary>
+    /// Reads the licence from the cloud status of the register and caches it. Only an unreachable
+    /// cloud falls back to the cache; a refusal clears the licence. Never throws.
+    /// </summary>
+    private async Task EvaluateAsync(string serialNumber)
+    {
+        try
+        {
+            var status = await _api.GetPointOfSaleRegisterStatusAsync(serialNumber);
+            var license = new LicenseData(
+                status.IsLicensed,
+                status.IsPending,
+                status.LicenseType ?? LicenseType.None,
+                status.LicensedUntil,
+                DateTime.UtcNow);
+            await _cache.SaveAsync(serialNumber, license);
+            SetCurrent(license);
+        }
+        catch (Exception ex) when (IsOffline(ex))
+        {
+            _logger.LogWarning(ex, "Licence check for {Serial}: cloud unreachable, using the cached licence", serialNumber);
+            try
+            {
+                SetCurrent(await _cache.LoadAsync(serialNumber));
+            }
+            catch (Exception cacheEx)
+            {
+                _logger.LogWarning(cacheEx, "Licence cache for {Serial} could not be read", serialNumber);
+                SetCurrent(null);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Licence check for {Serial} failed", serialNumber);
+            SetCurrent(null);
+        }
+    }
+
+    /// <summary>
     /// Treats cancellation or a failure without an HTTP status as the cloud being unreachable, as
     /// opposed to the server rejecting the request.
     /// </summary>

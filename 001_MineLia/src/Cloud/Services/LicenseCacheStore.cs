@@ -48,11 +48,11 @@ public sealed class LicenseCacheStore
         }
 
         // Only "true", in any letter case, sets a flag; any other stored text reads as false, and
-        // an unknown license type falls back to Production.
+        // an unknown license type falls back to None.
         return new LicenseData(
             IsLicensed: string.Equals(isLicensedStr, "true", StringComparison.OrdinalIgnoreCase),
             IsPending: string.Equals(isPendingStr, "true", StringComparison.OrdinalIgnoreCase),
-            LicenseType: Enum.TryParse<LicenseType>(licenseTypeStr, out var t) ? t : LicenseType.Production,
+            LicenseType: Enum.TryParse<LicenseType>(licenseTypeStr, out var t) ? t : LicenseType.None,
             LicensedUntilUtc: licensedUntilUtc,
             LastCheckedUtc: lastChecked);
     }

@@ -18,8 +18,8 @@ namespace MineLia.Models.Discounts
                 throw new InvalidOperationException("Can't set discount value for discount type \"None\".");
             }
 
-            if (discountType == DiscountType.PercentIncludingVAT
-                || discountType == DiscountType.PercentExcludingVAT) // Percentage
+            if (discountType == DiscountType.SurchargeByPercentage
+                || discountType == DiscountType.DiscountByPercentage) // Percentage
             {
                     if (discountValue < 0.01m || discountValue > 100.00m)
                         throw new ArgumentOutOfRangeException(nameof(discountValue), "Discount value must be between 0.01 and 100.00.");

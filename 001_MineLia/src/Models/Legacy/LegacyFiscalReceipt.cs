@@ -44,7 +44,7 @@ namespace MineLia.Models.Legacy
             var receiptItemsList = receiptItems.ToList();
 
             // For sales receipts without subtotal, auto-generate a subtotal.
-            if (type == LegacyFiscalReceiptType.Sale)
+            if (type == LegacyFiscalReceiptType.Fiscal)
             {
                 // Check if subtotal already exists in the receipt items
                 bool hasSubtotal = receiptItemsList.Any(

@@ -12,7 +12,6 @@ using MineLia.Models.Reports;
 using MineLia.Models.Cash;
 using MineLia.Models.VatRates;
 using MineLia.Models.OpenFiscalReceipts;
-using MineLia.Models.Devices;
 using MineLia.Models.OpenNonFiscalReceipts;
 using MineLia.Services.SerialCommunication.Interfaces;
 using MineLia.Providers.Connection.Interfaces;

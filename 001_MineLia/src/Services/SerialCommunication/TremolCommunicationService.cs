@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using MineLia.DTOs.App.Responses;
-using MineLia.Infrastructure.Extensions;
 using MineLia.Models.BarCodes;
 using MineLia.Models.Cash;
 using MineLia.Models.Discounts;
@@ -13,7 +12,6 @@ using MineLia.Models.OpenNonFiscalReceipts;
 using MineLia.Models.Payments;
 using MineLia.Models.Reports;
 using MineLia.Models.Sales;
-using MineLia.Models.SimpleFiscalInvoices;
 using MineLia.Models.Subtotals;
 using MineLia.Models.Texts;
 using MineLia.Models.VatRates;
@@ -250,7 +248,7 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
     string productName = response.ResponseData[2].Trim();
     // Parsed with the invariant culture, so the device's '.' decimal point is read correctly
     // whatever the local culture.
-    decimal pluPrice = decimal.Parse(response.ResponseData[3], System.Globalization.CultureInfo.InvariantCulture);
+    decimal pluPrice = decimal.Parse(response.ResponseData[3], global::System.Globalization.CultureInfo.InvariantCulture);
 
     // Codes "41" to "48" select groups A to H. Any other value falls back to group A instead of
     // failing.
@@ -651,7 +649,7 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
 
         int errorByte0 = bytes[2];
         int errorByte1 = bytes[3];
-        int errorCode = TremolErrorCodes.BuildErrorCode(errorByte0, errorByte1);
+        int errorCode = TremolErrorCodes.BuildErrorCode((byte)errorByte0, (byte)errorByte1);
 
         return new DeviceResponse
         {

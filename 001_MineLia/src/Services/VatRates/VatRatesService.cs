@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using MineLia.Services.DeviceCommand;
 using MineLia.System;
 using MineLia.Models.Reports;
 using MineLia.States.Devices;
@@ -122,8 +121,8 @@ public sealed partial class VatRatesService : ObservableObject
         {
             MissingDeclaredRates = missing;
             ComplianceState = missing.Count == 0
-                ? VatRatesComplianceState.Compliant
-                : VatRatesComplianceState.MissingRates;
+                ? VatRatesComplianceState.Configured
+                : VatRatesComplianceState.Misconfigured;
         });
     }
 

@@ -21,6 +21,8 @@ public enum CloudPhase
     Connecting,
     /// <summary>Handover completed - the device session is fully established.</summary>
     Connected,
+    /// <summary>The register is paired, but its pairing is hidden from this device.</summary>
+    Hidden,
     /// <summary>The device (or register) was revoked; the telemetry tunnel reopened in revocation_only mode.</summary>
     Revoked
 }

@@ -9,7 +9,7 @@ namespace MineLia.System.Exceptions
         /// </summary>
         public readonly int ResponseCode;
 
-        public DeviceException(string message, int responseCode) : base(message)
+        public DeviceException(string message, int responseCode = 0) : base(message)
         {
             ResponseCode = responseCode;
         }

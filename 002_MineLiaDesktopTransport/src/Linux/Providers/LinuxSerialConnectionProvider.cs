@@ -1,4 +1,3 @@
-using MineLia.Cloud.Clients;
 using MineLia.Cloud.Services;
 using MineLia.Desktop.Transport.Linux.Models;
 using MineLia.Desktop.Transport.Linux.Services;

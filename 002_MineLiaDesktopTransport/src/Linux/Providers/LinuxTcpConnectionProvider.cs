@@ -1,4 +1,3 @@
-using MineLia.App.ConnectionFlow.Commands;
 using MineLia.Cloud.Services;
 using MineLia.Desktop.Transport.Linux.Services;
 using MineLia.Desktop.Transport.Linux.Models;
@@ -74,7 +73,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
         _deviceStorageService = deviceStorageService;
         _cloudService = cloudService;
         _deviceStateService = deviceStateService;
-        ConnectivityMethod = ConnectivityMethod.Tcp;
+        ConnectivityMethod = ConnectivityMethod.LAN;
 
         // Subscribed once here, so socket events are re-raised through this provider's own events.
         SetupServiceEvents();
@@ -471,7 +470,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                 throw new DeviceConnectionException(i18nProvider.GetMessage("DEVICE_NOT_CONNECTED"));
             }
 
-            var buffer = new System.Text.StringBuilder();
+            var buffer = new global::System.Text.StringBuilder();
             var responseReceived = new TaskCompletionSource<string>();
             var firstDataReceived = new TaskCompletionSource<bool>();
 

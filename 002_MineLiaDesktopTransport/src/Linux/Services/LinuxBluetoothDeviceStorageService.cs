@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using MineLia.Desktop.Transport.Linux.Models;
 using MineLia.Desktop.Transport.Linux.Providers;
 using MineLia.Models.Bluetooth;
-using MineLia.Models.Connection;
 using MineLia.Services.DeviceStorage.Bluetooth;
 using MineLia.Services.DeviceStorage.Interfaces;
 using MineLia.System.Compat;

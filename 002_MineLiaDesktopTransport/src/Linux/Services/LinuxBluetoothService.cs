@@ -12,7 +12,7 @@ using MineLia.Providers;
 using MineLia.Providers.i18n;
 using MineLia.Services.Bluetooth;
 using Microsoft.Extensions.Logging;
-using LinuxRfcomm;
+using static MineLia.Desktop.Transport.Linux.Services.LinuxRfcomm;
 
 namespace MineLia.Desktop.Transport.Linux.Services;
 
@@ -145,7 +145,7 @@ public class LinuxBluetoothService : IBluetoothService
             try
             {
                 _stream = await Task.Run(() =>
-                    RfcommStream.Connect(
+                    LinuxRfcomm.Connect(
                         linuxDevice.Address,
                         null,
                         2000,
@@ -192,7 +192,7 @@ public class LinuxBluetoothService : IBluetoothService
                 try
                 {
                     _stream = await Task.Run(() =>
-                        RfcommStream.Connect(
+                        LinuxRfcomm.Connect(
                             linuxDevice.Address,
                             null,
                             2000,
@@ -496,7 +496,7 @@ public class LinuxBluetoothService : IBluetoothService
 
     private static bool IsWakeEnabled()
     {
-        var raw = System.Environment.GetEnvironmentVariable("MINELIA_BT_WAKE");
+        var raw = global::System.Environment.GetEnvironmentVariable("MINELIA_BT_WAKE");
         // Wake is on by default. Only "0" or "false" (any case) turns it off, and an unset
         // variable leaves it on.
         return !string.Equals(raw, "0", StringComparison.OrdinalIgnoreCase)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -44,6 +45,11 @@ internal static partial class MineLiaBt
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void OnDisconnectFn(int handle, IntPtr ctx);
 
+    // Entry point `flbt_connect`;
+    // returns a handle, or a negative error code.
+    [LibraryImport(LibName, EntryPoint = "flbt_connect", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int Connect(string address);
+
     // Entry point `flbt_list_paired`; the caller allocates the buffer.
     [LibraryImport(LibName, EntryPoint = "flbt_list_paired")]
     internal static partial int ListPaired(IntPtr buffer, int max);
@@ -75,6 +81,30 @@ internal static partial class MineLiaBt
     // Entry point `flbt_get_stats`.
     [LibraryImport(LibName, EntryPoint = "flbt_get_stats")]
     internal static partial void GetStats(out FlBtStats stats);
+
+    // Reads up to max paired-device records into an unmanaged buffer and decodes them;
+    // ListPaired fills the buffer.
+    internal static unsafe List<(string Address, string Name)> ListPairedDevices(int max)
+    {
+        var devices = new List<(string Address, string Name)>();
+        var buffer = Marshal.AllocHGlobal(max * sizeof(FlBtDevice));
+        try
+        {
+            var count = ListPaired(buffer, max);
+            var records = (FlBtDevice*)buffer;
+            for (var i = 0; i < count && i < max; i++)
+            {
+                var record = records + i;
+                devices.Add((DecodeCString(record->Address, AddressBytes), DecodeCString(record->Name, NameBytes)));
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
+        }
+
+        return devices;
+    }
 
     // Bounded NUL-terminator scan, decoded as UTF-8.
     private static unsafe string DecodeCString(byte* buffer, int max)

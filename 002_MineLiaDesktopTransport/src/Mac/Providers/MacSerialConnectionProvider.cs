@@ -56,7 +56,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
         _deviceStorageService = deviceStorageService; 
         _cloudService = cloudService;
         _deviceStateService = deviceStateService;
-        ConnectivityMethod = ConnectivityMethod.SERIAL;
+        ConnectivityMethod = ConnectivityMethod.Serial;
         SetupServiceEvents();
         // The monitor loop starts in the constructor and runs for the life of the process. It has
         // no stop condition.

@@ -57,8 +57,8 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
     /// </summary>
     private static readonly (CashRegisterType Type, int Port)[] AutoLanCandidates =
     {
-        (CashRegisterType.DIPLOMAT, 3999),
-        (CashRegisterType.TREMOL, 4444),
+        (CashRegisterType.Datecs, 3999),
+        (CashRegisterType.Tremol, 4444),
     };
 
     public event EventHandler<string>? DataReceived;
@@ -84,7 +84,7 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
         _deviceStateService = deviceStateService;
 
         // Set connectivity method for network connections
-        ConnectivityMethod = ConnectivityMethod.Network;
+        ConnectivityMethod = ConnectivityMethod.LAN;
 
         // Subscribe to service events and forward them
         SetupServiceEvents();
@@ -318,7 +318,7 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
     {
         return type switch
         {
-            CashRegisterType.TREMOL => TremolLanPort,
+            CashRegisterType.Tremol => TremolLanPort,
             _ => DatecsLanPort,
         };
     }

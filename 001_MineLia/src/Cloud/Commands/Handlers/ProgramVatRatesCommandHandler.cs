@@ -60,7 +60,7 @@ public sealed class ProgramVatRatesCommandHandler(
             receiptReporting.ReportSucceeded(
                 Constants.PointOfSaleRegisterCommandTypes.CashRegisterReadVatRates,
                 null,
-                ApiResponse<MineLia.Models.Reports.VatRatesSummary>.Build(System.Net.HttpStatusCode.OK, rates));
+                ApiResponse<MineLia.Models.Reports.VatRatesSummary>.Build(global::System.Net.HttpStatusCode.OK, rates));
         }
         catch (Exception ex)
         {

@@ -8,6 +8,12 @@ public partial class ApiResponse<T>
     public HttpStatusCode StatusCode { get; set; }
     public T Data { get; set; }
 
+    public ApiResponse(HttpStatusCode statusCode, T data)
+    {
+        StatusCode = statusCode;
+        Data = data;
+    }
+
     /// <summary>
     /// Factory wrapping the status and payload in one envelope.
     /// </summary>

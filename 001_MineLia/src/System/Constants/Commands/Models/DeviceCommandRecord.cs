@@ -1,6 +1,6 @@
 namespace MineLia.System.Constants.Commands.Models;
 
 /// <summary>
-/// Timeout is a decimal quantity with no unit fixed here; callers decide how to interpret it.
+/// Timeout is the reply timeout in seconds.
 /// </summary>
-public readonly record struct DeviceCommandRecord(string Code, decimal Timeout);
+public readonly record struct DeviceCommandRecord(string Code, int Timeout);

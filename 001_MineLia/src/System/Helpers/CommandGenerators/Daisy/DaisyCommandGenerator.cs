@@ -5,7 +5,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Daisy;
 
 public static class DaisyCommandGenerator
 {
-    public static string GenerateCommand(DeviceSequence sequence, string command, string? data)
+    public static string GenerateCommand(DeviceSequence sequence, string command, string? data = null)
     {
         // The length byte is computed by the helper, with null data handled there too.
         string length = CommandGeneratorHelper.GetDaisyLengthByte(data);

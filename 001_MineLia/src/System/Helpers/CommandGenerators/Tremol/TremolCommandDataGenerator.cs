@@ -112,7 +112,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
                 // Discounts get a leading minus and surcharges none; "," marks a percentage and
                 // ":" a sum, e.g. 10% discount gives ",-10.00".
                 string sign = (subtotal.DiscountType == DiscountType.DiscountByPercentage || subtotal.DiscountType == DiscountType.DiscountBySum) ? "-" : "";
-                string sep = (subtotal.DiscountType == DiscountType.DiscountByPercentage || subtotal.DiscountType == DiscountType.IncreaseByPercentage) ? "," : ":";
+                string sep = (subtotal.DiscountType == DiscountType.DiscountByPercentage || subtotal.DiscountType == DiscountType.SurchargeByPercentage) ? "," : ":";
                 var val = FormattableString.Invariant($"{sign}{subtotal.DiscountValue.Value:0.00}");
                 data += " " + HexConverter.ConvertTextToHex(sep);
                 data += " " + HexConverter.ConvertTextToHex(val);
@@ -152,7 +152,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
             if (pluSale.DiscountType.HasValue && pluSale.DiscountValue.HasValue)
             {
                 var sign = (pluSale.DiscountType == DiscountType.DiscountByPercentage || pluSale.DiscountType == DiscountType.DiscountBySum) ? "-" : "";
-                var sep = (pluSale.DiscountType == DiscountType.DiscountByPercentage || pluSale.DiscountType == DiscountType.IncreaseByPercentage) ? "," : ":";
+                var sep = (pluSale.DiscountType == DiscountType.DiscountByPercentage || pluSale.DiscountType == DiscountType.SurchargeByPercentage) ? "," : ":";
                 var val = FormattableString.Invariant($"{sign}{pluSale.DiscountValue.Value:0.00}");
                 data += " " + HexConverter.ConvertTextToHex(sep);
                 data += " " + HexConverter.ConvertTextToHex(val);

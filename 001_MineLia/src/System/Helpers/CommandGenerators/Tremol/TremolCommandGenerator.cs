@@ -5,7 +5,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
 {
     public static class TremolCommandGenerator
     {
-        public static string GenerateCommand(DeviceSequence sequence, string command, string data)
+        public static string GenerateCommand(DeviceSequence sequence, string command, string? data = null)
         {
             // Calculate the length byte (capped at 255)
             var lengthDecimal = CommandGeneratorHelper.CalculateTremolLengthDecimal(data);

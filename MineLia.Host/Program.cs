@@ -1,0 +1,3 @@
+using Microsoft.Extensions.Hosting;
+
+MineLia.Host.MineLiaHost.Build(args).Run();
