@@ -53,7 +53,14 @@ public class BridgeStartTests
                 },
                 SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, _) => cert!.Subject.Contains("localhost.receipt-bridge.example") },
             }) { BaseAddress = new Uri(NetworkService.GetSecureAddress()) };
-            Assert.Equal(NetworkService.GetSecureAddress() + "/api", await GetDataAsync(https, "/api/get-secure-api-address"));
+            // IsRunning turns true just before the secure server binds, so the first tries may be refused.
+            string? secureAddress = null;
+            for (var i = 0; i < 50 && secureAddress is null; i++)
+            {
+                try { secureAddress = await GetDataAsync(https, "/api/get-secure-api-address"); }
+                catch (HttpRequestException) { await Task.Delay(100); }
+            }
+            Assert.Equal(NetworkService.GetSecureAddress() + "/api", secureAddress);
         }
         finally
         {
