@@ -81,7 +81,8 @@ public sealed class LinuxSecretToolSecureStorageBackend : ISecureStorageBackend
     {
         try
         {
-            return Run(null, "--version").exit == 0;
+            // secret-tool has no --version (it exits 2); a search succeeds only where the keyring answers.
+            return Run(null, "search", "service", Service).exit == 0;
         }
         catch (Exception)
         {
