@@ -100,13 +100,13 @@ sealed class Tremol : Protocol
     }
 
     /// <summary>
-    /// Status of the open (or last closed) receipt: [0] and [19] receipt number, [2],[3],[4],[14..18]
-    /// groups A-H, [5] total, [6] paid, [9] "1" when fully paid.
+    /// Status of the open (or last closed) receipt: [0] "1" while a receipt is open, [1] sales count,
+    /// [2],[3],[4],[14..18] groups A-H, [5] total, [6] paid, [9] "1" when fully paid, [19] receipt number.
     /// </summary>
     private static string[] Status(Register r)
     {
         var g = r.Groups;
-        return [N(r.Number), B(r.FiscalOpen), M(g[0]), M(g[1]), M(g[2]), M(r.Total), M(r.Paid), N(r.Sales),
+        return [B(r.FiscalOpen), N(r.Sales), M(g[0]), M(g[1]), M(g[2]), M(r.Total), M(r.Paid), N(r.Sales),
             B(r.NonFiscalOpen), B(r.Total > 0 && r.Paid >= r.Total), M(r.Due), M(Math.Max(0, r.Paid - r.Total)),
             M(r.Storno.Sum()), N(r.LastZ), M(g[3]), M(g[4]), M(g[5]), M(g[6]), M(g[7]), N(r.Number)];
     }

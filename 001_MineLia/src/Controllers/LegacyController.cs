@@ -8,6 +8,7 @@ using MineLia.DTOs.App.Responses;
 using MineLia.Models.Legacy;
 using MineLia.Services;
 using MineLia.Providers.i18n;
+using MineLia.System.Constants.Enums;
 using MineLia.System.Exceptions;
 using MineLia.System.Helpers;
 using MineLia.System.Locators;
@@ -93,11 +94,13 @@ public class LegacyController : LegacyApiController
         try
         {
             DTOs.App.Responses.DeviceResponse result = await command.Invoke();
+            // Tremol's close reply carries the receipt number at [19]; other replies at [0].
+            int receiptNumberIndex = isFiscalReceipt && CashRegisterTypeResolver.Resolve() is CashRegisterType.Tremol ? 19 : 0;
             
             return new FiscalNetResponse
             {
                 ReceiptStatus = result.ResponseCode == 0 ? "true" : "false",
-                ReceiptNumber = shouldHaveReceiptNumber ? result.ResponseData[0] : "",
+                ReceiptNumber = shouldHaveReceiptNumber ? result.ResponseData[receiptNumberIndex] : "",
                 ErrorCode = "",
                 ErrorInfo = ""
             };

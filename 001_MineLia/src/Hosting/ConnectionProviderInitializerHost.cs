@@ -4,6 +4,7 @@ using MineLia.Cloud.Services;
 using MineLia.Providers.Connection.Bluetooth;
 using MineLia.Providers.Connection.Serial;
 using MineLia.Providers.Connection.Network;
+using MineLia.Providers.Connection.Interfaces;
 using MineLia.States.Devices;
 using MineLia.Abstractions;
 using MineLia.Providers.i18n;
@@ -80,9 +81,11 @@ public sealed class ConnectionProviderInitializerHost : IHostedService
         provider.ConnectionStatusChanged += (_, status) =>
         {
             // Compared case-insensitively. The check on IsConnected avoids marking an already
-            // disconnected device a second time.
+            // disconnected device a second time; a provider that does not hold the connection
+            // (its own connect failed while another provider is connected) changes nothing.
             if (string.Equals(status, "Disconnected", StringComparison.OrdinalIgnoreCase)
-                && _deviceStateService.DeviceState.IsConnected)
+                && _deviceStateService.DeviceState.IsConnected
+                && !ConnectionProvider.IsCommunicationServiceHeldByAnother(provider))
             {
                 _deviceStateService.SetDisconnectedDevice();
             }
@@ -98,7 +101,8 @@ public sealed class ConnectionProviderInitializerHost : IHostedService
         provider.ConnectionStatusChanged += (_, status) =>
         {
             if (string.Equals(status, "Disconnected", StringComparison.OrdinalIgnoreCase)
-                && _deviceStateService.DeviceState.IsConnected)
+                && _deviceStateService.DeviceState.IsConnected
+                && !ConnectionProvider.IsCommunicationServiceHeldByAnother(provider))
             {
                 _deviceStateService.SetDisconnectedDevice();
             }
@@ -112,7 +116,8 @@ public sealed class ConnectionProviderInitializerHost : IHostedService
         provider.ConnectionStatusChanged += (_, status) =>
         {
             if (string.Equals(status, "Disconnected", StringComparison.OrdinalIgnoreCase)
-                && _deviceStateService.DeviceState.IsConnected)
+                && _deviceStateService.DeviceState.IsConnected
+                && !ConnectionProvider.IsCommunicationServiceHeldByAnother(provider))
             {
                 _deviceStateService.SetDisconnectedDevice();
             }

@@ -525,8 +525,8 @@ public class DeviceCommandService : IDisposable
 
             var statusResponse = await StatusOfTheFiscalTransactionAsync();
 
-            var total = decimal.Parse(statusResponse.ResponseData[5]);
-            var paid = decimal.Parse(statusResponse.ResponseData[6]);
+            var total = decimal.Parse(statusResponse.ResponseData[5], global::System.Globalization.CultureInfo.InvariantCulture);
+            var paid = decimal.Parse(statusResponse.ResponseData[6], global::System.Globalization.CultureInfo.InvariantCulture);
             
             // Cash is paid only when the total is above the amount already paid, and the payment
             // is for the full total, not the difference.
@@ -534,7 +534,7 @@ public class DeviceCommandService : IDisposable
             {
                 var payment = Payment.CreateBuilder()
                     .PaymentMode(0) // cash
-                    .Amount(decimal.Parse(statusResponse.ResponseData[5]))
+                    .Amount(decimal.Parse(statusResponse.ResponseData[5], global::System.Globalization.CultureInfo.InvariantCulture))
                     .Build();
 
                 await RunCommand(() => MauiProgram.SerialCommunicationService!.PaymentAsync(_sequence, payment), true);
@@ -766,10 +766,10 @@ public class DeviceCommandService : IDisposable
                 var statusResponse = await StatusOfTheFiscalTransactionAsync();
 
                 // Which status field holds the amount due depends on the brand: field 5 for Tremol
-                // and field 2 for the others. decimal.Parse throws if the field is missing or not
-                // a number.
+                // and field 2 for the others, read with the register's '.' decimal point.
+                // decimal.Parse throws if the field is missing or not a number.
                 var total = CashRegisterTypeResolver.Resolve() is CashRegisterType.Tremol ? 
-                    decimal.Parse(statusResponse.ResponseData[5]) : decimal.Parse(statusResponse.ResponseData[2]);
+                    decimal.Parse(statusResponse.ResponseData[5], global::System.Globalization.CultureInfo.InvariantCulture) : decimal.Parse(statusResponse.ResponseData[2], global::System.Globalization.CultureInfo.InvariantCulture);
 
                 var payment = Payment.CreateBuilder()
                     .PaymentMode(0) // cash

@@ -123,14 +123,13 @@ namespace MineLia.Services.SerialCommunication
                 : (SaleTaxCode)1;
 
             // The price and department are parsed with int.Parse and decimal.Parse, which throw on
-            // non-numeric fields instead of falling back like the tax code does. decimal.Parse
-            // uses the current culture, so a price like "1.50" depends on the machine's decimal
-            // separator.
+            // non-numeric fields instead of falling back like the tax code does. The price is read
+            // with the register's '.' decimal point, whatever the machine's culture.
             var freeSaleBuilder = FreeSale.CreateBuilder()
                 .ProductName(itemResponse.ResponseData[13])
                 .TaxCode(taxCode)
                 .Void(pluSale.Void)
-                .Price(decimal.Parse(itemResponse.ResponseData[5]))
+                .Price(decimal.Parse(itemResponse.ResponseData[5], global::System.Globalization.CultureInfo.InvariantCulture))
                 .Quantity(pluSale.Quantity ?? 1)
                 .Department(int.Parse(itemResponse.ResponseData[2]))
                 .Unit(unit);

@@ -3,6 +3,7 @@ using System;
 using System.Threading.Tasks;
 using MineLia.System.Exceptions;
 using MineLia.Services;
+using MineLia.Providers.i18n;
 
 namespace MineLia.System.Helpers
 {
@@ -46,7 +47,7 @@ namespace MineLia.System.Helpers
             }
 
             // Always throw HttpException with detailed error info (fast, no hanging)
-            throw HttpException.BadRequest($"Receipt printing error: {ex.Message}");
+            throw HttpException.BadRequest(i18nProvider.GetMessage("RECEIPT_PRINTING_ERROR", ex.Message));
         }
 
         /// <summary>
@@ -87,19 +88,19 @@ namespace MineLia.System.Helpers
                     await deviceCommandService.CancelFiscalReceiptAsync();
                     // Thrown inside the try on purpose: it is an HttpException, not a
                     // DeviceException, so it escapes the catch and carries the success text.
-                    throw HttpException.BadRequest($"Receipt printing error: {message} | Receipt cancelled successfully");
+                    throw HttpException.BadRequest(i18nProvider.GetMessage("RECEIPT_PRINTING_ERROR_RECEIPT_CANCELLED_SUCCESSFULLY", message));
                 }
                 else
                 {
                     await deviceCommandService.CancelNonFiscalReceiptAsync();
-                    throw HttpException.BadRequest($"Receipt printing error: {message} | Receipt cancelled successfully");
+                    throw HttpException.BadRequest(i18nProvider.GetMessage("RECEIPT_PRINTING_ERROR_RECEIPT_CANCELLED_SUCCESSFULLY", message));
                 }
             }
             catch (DeviceException cancelEx)
             {
                 // Only DeviceException is rewrapped; any other failure during cancel propagates
                 // unchanged.
-                throw HttpException.BadRequest($"Receipt printing error: {message} | Cancelling receipt error: {cancelEx.Message}");
+                throw HttpException.BadRequest(i18nProvider.GetMessage("RECEIPT_PRINTING_ERROR_CANCELLING_RECEIPT_ERROR", message, cancelEx.Message));
             }
         }
     }

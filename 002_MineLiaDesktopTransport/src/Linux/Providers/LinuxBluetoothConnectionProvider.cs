@@ -287,7 +287,7 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
 
         // Do NOT disconnect here. Nulling the serial stack makes the next
         // connection check read as disconnected.
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
     }
 
     public override async Task<bool> TestDeviceConnectionAsync()
@@ -302,7 +302,7 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
             var (connected, wasRecovery) = await TryConnectWithCommunicationServiceAsync(communicationService, async deviceSerialNumber =>
             {
                 // The resolver reads the active serial service, so it is set first.
-                MauiProgram.SerialCommunicationService = communicationService;
+                PublishCommunicationService(communicationService);
                 var cashRegisterType = CashRegisterTypeResolver.Resolve();
                 var connectedDeviceName = ConnectedDevice?.Name ?? "Unknown Device";
                 await _deviceStateService.SetConnectedDevice(deviceSerialNumber, connectedDeviceName, cashRegisterType);
@@ -444,14 +444,14 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
                 _logger.LogWarning("BT connect/test returned false for {Device}", SelectedDevice.Name ?? SelectedDevice.Address);
                 await _bluetoothService.DisconnectAsync();
                 // Clearing the serial service makes later connection checks read as disconnected.
-                MauiProgram.SerialCommunicationService = null;
+                ClearCommunicationService();
             }
             _logger.LogInformation("BT connect result for {Device}: {Success}", SelectedDevice.Name ?? SelectedDevice.Address, success);
             return success;
         }
         catch (Exception ex)
         {
-            MauiProgram.SerialCommunicationService = null;
+            ClearCommunicationService();
             _logger.LogError(ex, "BT connect threw for {Device}", SelectedDevice.Name ?? SelectedDevice.Address);
             throw new InvalidOperationException("Failed to connect: " + ex.Message, ex);
         }
@@ -478,7 +478,7 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
         await _bluetoothService.DisconnectAsync();
 
         SelectedDevice = null;
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
         _deviceStateService.SetDisconnectedDevice();
         DeviceSelected?.Invoke(this, null);
     }

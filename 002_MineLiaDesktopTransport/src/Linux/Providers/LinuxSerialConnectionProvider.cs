@@ -235,7 +235,7 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
         IsInitialized = false;
         // Drops the global communication service so nothing keeps talking through the cleared
         // provider.
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
     }
 
     public override async Task<bool> TestDeviceConnectionAsync()
@@ -253,7 +253,7 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
                 {
                     // The global communication service is set only inside the success callback. A
                     // failed candidate therefore never stays active.
-                    MauiProgram.SerialCommunicationService = communicationService;
+                    PublishCommunicationService(communicationService);
 
                     var cashRegisterType = CashRegisterTypeResolver.Resolve();
                     var deviceModel = ConnectedDevice?.Name ?? "Unknown Device";
@@ -469,14 +469,14 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
             {
                 _logger.LogWarning("Serial connect/test returned false for {Port}", SelectedDevice.PortName);
                 await _serialService.DisconnectAsync();
-                MauiProgram.SerialCommunicationService = null;
+                ClearCommunicationService();
             }
 
             return success;
         }
         catch (Exception ex)
         {
-            MauiProgram.SerialCommunicationService = null;
+            ClearCommunicationService();
 
             try
             {
@@ -507,7 +507,7 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
         await _serialService.DisconnectAsync();
 
         SelectedDevice = null;
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
         _deviceStateService.SetDisconnectedDevice();
 
         // Raised with null so listeners know no device is selected anymore.

@@ -209,7 +209,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
         await _deviceStorageService.ClearStoredDeviceAsync();
         SelectedDevice = null;
         IsInitialized = false;
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                 {
                     // The working communication service is published globally before the register
                     // type is resolved.
-                    MauiProgram.SerialCommunicationService = communicationService;
+                    PublishCommunicationService(communicationService);
                     var type = CashRegisterTypeResolver.Resolve();
                     var name = ConnectedDevice?.Name ?? "Unknown Device";
                     await _deviceStateService.SetConnectedDevice(deviceSerialNumber, name, type);
@@ -349,14 +349,14 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                 // The socket is closed on test failure, so the next candidate or retry starts
                 // clean.
                 await _socketService.DisconnectAsync();
-                MauiProgram.SerialCommunicationService = null;
+                ClearCommunicationService();
             }
 
             return success;
         }
         catch (Exception ex)
         {
-            MauiProgram.SerialCommunicationService = null;
+            ClearCommunicationService();
             throw new InvalidOperationException($"Failed to connect: {ex.Message}", ex);
         }
     }
@@ -372,7 +372,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
 
         await _socketService.DisconnectAsync();
         SelectedDevice = null;
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
         _deviceStateService.SetDisconnectedDevice();
         DeviceSelected?.Invoke(this, null);
     }

@@ -20,6 +20,29 @@ public abstract class ConnectionProvider : IDisposable
     public bool IsInitialized { get; protected set; }
 
     /// <summary>
+    /// The provider whose communication service MauiProgram.SerialCommunicationService holds, so
+    /// one provider's failed connect or disconnect does not undo another provider's connection.
+    /// </summary>
+    private static ConnectionProvider? _communicationServiceOwner;
+
+    protected void PublishCommunicationService(ISerialCommunicationService communicationService)
+    {
+        MauiProgram.SerialCommunicationService = communicationService;
+        _communicationServiceOwner = this;
+    }
+
+    /// <summary>Clears the shared communication service unless another provider published it.</summary>
+    protected void ClearCommunicationService()
+    {
+        if (!IsCommunicationServiceHeldByAnother(this))
+            MauiProgram.SerialCommunicationService = null;
+    }
+
+    /// <summary>True while the shared communication service talks through a provider other than this one.</summary>
+    public static bool IsCommunicationServiceHeldByAnother(object provider) =>
+        MauiProgram.SerialCommunicationService is not null && _communicationServiceOwner is not null && _communicationServiceOwner != provider;
+
+    /// <summary>
     /// One attempt reads the serial number; if it fails, open receipts are closed and the read is
     /// tried once more. RecoveryApplied tells whether any cleanup command succeeded.
     /// </summary>
