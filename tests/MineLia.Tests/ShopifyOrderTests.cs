@@ -90,7 +90,8 @@ public class ShopifyOrderTests
         var failed = await Assert.ThrowsAsync<EmbedIO.HttpException>(() => rig.Get<ShopifyOrderPrintService>().PrintOrderObjectAsync(rig.Order("1001")));
 
         Assert.Equal(400, failed.StatusCode);
-        Assert.EndsWith("(-111018) | Receipt cancelled successfully", failed.Message);
+        var cancelled = i18nProvider.GetMessage("RECEIPT_PRINTING_ERROR_RECEIPT_CANCELLED_SUCCESSFULLY", "(-111018)");
+        Assert.EndsWith(cancelled[cancelled.IndexOf("(-111018)")..], failed.Message);
         Assert.Equal("3C", rig.Register.ReceivedCommands[^1]);
     }
 }

@@ -290,7 +290,7 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
 
         // Do NOT disconnect here. Nulling the serial stack makes the next
         // connection check read as disconnected.
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
     }
 
     public override async Task<bool> TestDeviceConnectionAsync()
@@ -306,7 +306,7 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
             {
                 // The resolver runs after the active serial service is set, because it presumably
                 // reads that global to decide the register type.
-                MauiProgram.SerialCommunicationService = communicationService;
+                PublishCommunicationService(communicationService);
                 var cashRegisterType = MineLia.System.Helpers.CashRegisterTypeResolver.Resolve();
                 var connectedDeviceName = ConnectedDevice?.Name ?? "Unknown Device";
                 await _deviceStateService.SetConnectedDevice(deviceSerialNumber, connectedDeviceName, cashRegisterType);
@@ -405,14 +405,14 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
                 _logger.LogWarning("BT connect/test returned false for {Device}", SelectedDevice.Name ?? SelectedDevice.Address);
                 await _bluetoothService.DisconnectAsync();
                 // Clearing the serial service makes later connection checks read as disconnected.
-                MauiProgram.SerialCommunicationService = null;
+                ClearCommunicationService();
             }
             _logger.LogInformation("BT connect result for {Device}: {Success}", SelectedDevice.Name ?? SelectedDevice.Address, success);
             return success;
         }
         catch (Exception ex)
         {
-            MauiProgram.SerialCommunicationService = null;
+            ClearCommunicationService();
             _logger.LogError(ex, "BT connect threw for {Device}", SelectedDevice.Name ?? SelectedDevice.Address);
             throw new InvalidOperationException("Failed to connect: " + ex.Message, ex);
         }

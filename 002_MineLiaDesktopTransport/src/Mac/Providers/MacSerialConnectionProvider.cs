@@ -252,7 +252,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
         IsInitialized = false;
         // Clearing the shared service means no command path keeps using the register this provider
         // has forgotten.
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
     }
 
     // IConnectionProvider implementation
@@ -273,7 +273,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
                 async (deviceSerialNumber) =>
                 {
                     // Set communication service with the detected provider
-                    MauiProgram.SerialCommunicationService = communicationService;
+                    PublishCommunicationService(communicationService);
                     
                     // Resolve the cash register type
                     CashRegisterType cashRegisterType = CashRegisterTypeResolver.Resolve();
@@ -436,7 +436,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
                 // A failed connection closes the port and clears the shared communication service,
                 // so no half-detected service is left in use.
                 await _serialService.DisconnectAsync();
-                MauiProgram.SerialCommunicationService = null;
+                ClearCommunicationService();
             }
 
             return success;
@@ -445,7 +445,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
         {
             // The shared communication service is cleared before rethrowing, so an exception never
             // leaves a stale service registered.
-            MauiProgram.SerialCommunicationService = null;
+            ClearCommunicationService();
             throw new InvalidOperationException($"Failed to connect: {e.Message}", e);
         }
     }
@@ -458,7 +458,7 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
             _deviceStorageService.ClearStoredSerialDevice();
         await _serialService.DisconnectAsync();
         SelectedDevice = null;
-        MauiProgram.SerialCommunicationService = null;
+        ClearCommunicationService();
 
         // Clear device state
         _deviceStateService.SetDisconnectedDevice();

@@ -252,7 +252,7 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
         await _deviceStorageService.ClearStoredDeviceAsync();
         SelectedDevice = null;
         IsInitialized = false;
-        MauiProgram.SerialCommunicationService = null!;
+        ClearCommunicationService();
     }
 
     /// <summary>
@@ -276,7 +276,7 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
                     // The global service is assigned before the type is resolved.
                     // CashRegisterTypeResolver.Resolve is called with no arguments, so it must run
                     // after this line.
-                    MauiProgram.SerialCommunicationService = communicationService;
+                    PublishCommunicationService(communicationService);
                     var registerType = CashRegisterTypeResolver.Resolve();
                     var deviceName = ConnectedDevice?.Name ?? "Unknown Device";
                     await _deviceStateService.SetConnectedDevice(deviceSerialNumber, deviceName, registerType);
@@ -435,14 +435,14 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
             {
                 // Close the socket so the next candidate's connect starts clean.
                 await _socketService.DisconnectAsync();
-                MauiProgram.SerialCommunicationService = null!;
+                ClearCommunicationService();
             }
 
             return success;
         }
         catch (Exception ex)
         {
-            MauiProgram.SerialCommunicationService = null!;
+            ClearCommunicationService();
             throw new InvalidOperationException("Failed to connect: " + ex.Message, ex);
         }
     }
@@ -460,7 +460,7 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
         SelectedDevice = null;
 
         // Clear service locator reference
-        MauiProgram.SerialCommunicationService = null!;
+        ClearCommunicationService();
 
         _deviceStateService.SetDisconnectedDevice();
 
