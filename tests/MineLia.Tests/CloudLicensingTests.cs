@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using MineLia.Cloud.Commands;
 using MineLia.Cloud.DTOs.Responses;
@@ -30,10 +29,7 @@ public class CloudLicensingTests
         Assert.False((await rig.Get<LicenseCacheStore>().LoadAsync(rig.Serial))!.IsLicensed);
         Assert.Equal(ShopifyGatewayStatus.NotConfigured, rig.Get<ShopifyGatewayService>().Status);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = GatelessApi.FreePort();
         using var cts = new CancellationTokenSource();
         using var server = EmbedIoServerBuilder.BuildLocal($"http://127.0.0.1:{port}", rig.Get<CommandExecutionGate>(), NullLogger.Instance);
         var running = server.RunAsync(cts.Token);

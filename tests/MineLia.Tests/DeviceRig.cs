@@ -51,30 +51,12 @@ internal sealed class DeviceRig : IAsyncDisposable
 
     private async Task ServeAsync()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
-        // The handlers EmbedIoServerBuilder installs (private there): status code and { StatusCode, Message }.
-        static async Task Reply(IHttpContext context, IHttpException e)
-        {
-            context.Response.StatusCode = e.StatusCode;
-            await context.SendDataAsync(new { e.StatusCode, Message = e.Message ?? string.Empty });
-        }
-
-        _web = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}").WithMode(HttpListenerMode.EmbedIO));
-        _web.HandleHttpException(Reply);
-        _web.WithWebApi("/api", m =>
+        (_web, var address) = await GatelessApi.StartAsync(m =>
         {
             m.WithController<DeviceCommunicationController>();
             m.WithController<LegacyController>();
-            m.HandleHttpException(Reply);
         });
-        _ = _web.RunAsync();
-        for (var i = 0; i < 100 && _web.State != WebServerState.Listening; i++)
-            await Task.Delay(50);
-        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/"), Timeout = TimeSpan.FromSeconds(90) };
+        Http = new HttpClient { BaseAddress = new Uri(address, "/api/"), Timeout = TimeSpan.FromSeconds(90) };
     }
 
     /// <summary>POSTs (or GETs when body is "GET") and returns the status and the parsed body.</summary>

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using EmbedIO;
 using EmbedIO.WebApi;
 using FiscalDevice;
@@ -87,25 +86,10 @@ internal sealed class ShopifyRig : IAsyncDisposable
 
     /// <summary>The Shopify routes served as the product serves them, but without the licensing
     /// module (the gate stays closed in the product; this calls the code behind it).</summary>
-    public HttpClient ServeApi()
+    public async Task<HttpClient> ServeApiAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        _api = new WebServer(o => o.WithUrlPrefix($"http://127.0.0.1:{port}"))
-            .WithWebApi("/api", m =>
-            {
-                m.WithController<ShopifyController>();
-                m.HandleHttpException(async (context, e) =>
-                {
-                    context.Response.StatusCode = e.StatusCode;
-                    await context.SendDataAsync(new { StatusCode = e.StatusCode, Message = e.Message ?? string.Empty });
-                });
-            });
-        _ = _api.RunAsync();
-        return new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        (_api, var address) = await GatelessApi.StartAsync(m => m.WithController<ShopifyController>());
+        return new HttpClient { BaseAddress = address };
     }
 
     public static async Task Until(Func<bool> condition, int seconds = 15)

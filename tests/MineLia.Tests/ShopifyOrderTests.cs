@@ -19,7 +19,7 @@ public class ShopifyOrderTests
     {
         await using var rig = await ShopifyRig.StartAsync();
         var token = await rig.Get<CloudConnectionService>().GetFreshAccessTokenAsync();
-        using var http = rig.ServeApi();
+        using var http = await rig.ServeApiAsync();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         using var order = JsonDocument.Parse(await http.GetStringAsync("/api/get-shopify-order/1001"));
@@ -42,7 +42,7 @@ public class ShopifyOrderTests
     public async Task Fetch_is_refused_without_a_token_and_for_an_unknown_order()
     {
         await using var rig = await ShopifyRig.StartAsync(paired: false);
-        using var http = rig.ServeApi();
+        using var http = await rig.ServeApiAsync();
 
         var missing = await http.GetAsync("/api/get-shopify-order/1001");
         Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
