@@ -193,7 +193,8 @@ public class ShopifyGatewayTests
             await PassAfter(() => rig.Get<DeviceLicenseService>().RefreshAsync(rig.Serial));
             Assert.False(rig.Get<DeviceLicenseService>().IsCommerce);
             await PassAfter(() => rig.Cloud.Services.GetRequiredService<CloudServer.CloudServerState>().RevokeAsync(rig.Serial));
-            Assert.NotEqual(CloudPhase.Connected, rig.Get<DeviceStateService>().CloudState.Phase);
+            // The revocation reaches the bridge over the hub after the stand-in's call returns.
+            await ShopifyRig.Until(() => rig.Get<DeviceStateService>().CloudState.Phase != CloudPhase.Connected);
             await PassAfter(() => rig.Get<INetworkConnectionProvider>().DisconnectAsync());
 
             // (the registration's own Online may land just after the subscription)
