@@ -626,7 +626,7 @@ public partial class CloudConnectionService : IAsyncDisposable
         {
             // This is fire-and-forget because the Closed handler returns synchronously. Four
             // drops, each within 5s of connecting, lead here.
-            _ = HandleRevokeAsync(DeviceRevokedReason.Switched);
+            _ = HandleRevokeAsync(DeviceRevokedReason.HandshakeAbort);
         }
     }
 
