@@ -211,7 +211,7 @@ public class DeviceCommunicationController : DeviceCommunicationApiController
         return await RunCommand(() => _deviceCommandService.PrintSeparatingLineAsync(type));
     }
 
-    public override async Task<ApiResponse<ReportZ?>> AskForZReportStructuredInformation([JsonData] int number)
+    public override async Task<ApiResponse<ReportZ?>> AskForZReportStructuredInformation(int number)
     {
         return await RunCommand(() => _deviceCommandService.AskForZReportStructuredInformationAsync(number));
     }

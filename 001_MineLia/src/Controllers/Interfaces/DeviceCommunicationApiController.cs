@@ -91,10 +91,10 @@ public abstract class DeviceCommunicationApiController : WebApiController
     public abstract Task<ApiResponse<string>> PrintNonFiscalReceipt([JsonData] PrintNonFiscalReceiptRequest request);
     
     /// <summary>
-    /// GET route whose number comes from the URL, while the parameter is also marked JsonData.
+    /// GET route whose number comes from the URL.
     /// </summary>
     [Route(HttpVerbs.Get, "/ask-for-z-report-structured-information/{number}")]
-    public abstract Task<ApiResponse<ReportZ>> AskForZReportStructuredInformation([JsonData] int number);
+    public abstract Task<ApiResponse<ReportZ>> AskForZReportStructuredInformation(int number);
     
     [Route(HttpVerbs.Post, "/clear-display")]
     public abstract Task<ApiResponse<string>> ClearDisplay();
