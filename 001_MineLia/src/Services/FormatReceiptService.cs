@@ -333,7 +333,7 @@ public static partial class FormatReceiptService
         {
             var cashInOut = CashInOut.CreateBuilder()
                 .Type(CashInOutType.In)
-                .Amount(decimal.Parse(firstLine[1]) / 100)
+                .Amount(decimal.Parse(firstLine[1], CultureInfo.InvariantCulture) / 100)
                 .Build();
 
             return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CashIn, [], [], false, null, cashInOut);
@@ -343,7 +343,7 @@ public static partial class FormatReceiptService
         {
             var cashInOut = CashInOut.CreateBuilder()
                 .Type(CashInOutType.Out)
-                .Amount(decimal.Parse(firstLine[1]) / 100)
+                .Amount(decimal.Parse(firstLine[1], CultureInfo.InvariantCulture) / 100)
                 .Build();
 
             return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CashOut, [], [], false, null, cashInOut);
@@ -397,8 +397,8 @@ public static partial class FormatReceiptService
                     ValidateCommand(line, SPattern, "S^DENUMIRE ARTICOL^PRET^CANTITATE^UM^GRTVA^GRDEP");
                     var saleBuilder = FreeSale.CreateBuilder()
                         .ProductName(parts[1])
-                        .Price(decimal.Parse(parts[2]) / 100)
-                        .Quantity(decimal.Parse(parts[3]) / 1000)
+                        .Price(decimal.Parse(parts[2], CultureInfo.InvariantCulture) / 100)
+                        .Quantity(decimal.Parse(parts[3], CultureInfo.InvariantCulture) / 1000)
                         .Unit(parts[4]);
 
                     // VAT group digits 1 to 8 map to VatA through VatH, and anything else is
@@ -430,8 +430,8 @@ public static partial class FormatReceiptService
                     var voidSaleBuilder = FreeSale.CreateBuilder()
                         .ProductName(parts[1])
                         .Void(true)
-                        .Price(decimal.Parse(parts[2]) / 100)
-                        .Quantity(decimal.Parse(parts[3]) / 1000)
+                        .Price(decimal.Parse(parts[2], CultureInfo.InvariantCulture) / 100)
+                        .Quantity(decimal.Parse(parts[3], CultureInfo.InvariantCulture) / 1000)
                         .Unit(parts[4]);
 
                     voidSaleBuilder = parts[5] switch
@@ -467,7 +467,7 @@ public static partial class FormatReceiptService
                     {
                         lastItemForDiscount.Sale = FreeSale.CreateBuilderFromSale((FreeSale)lastItemForDiscount.Sale!)
                             .DiscountType(DiscountType.DiscountByPercentage)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     else
@@ -477,7 +477,7 @@ public static partial class FormatReceiptService
                         // dropped.
                         lastItemForDiscount.Subtotal = Subtotal.CreateBuilder()
                             .DiscountType(DiscountType.DiscountByPercentage)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     break;
@@ -491,14 +491,14 @@ public static partial class FormatReceiptService
                     {
                         lastItemForValueDiscount.Sale = FreeSale.CreateBuilderFromSale((FreeSale)lastItemForValueDiscount.Sale!)
                             .DiscountType(DiscountType.DiscountBySum)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     else
                     {
                         lastItemForValueDiscount.Subtotal = Subtotal.CreateBuilder()
                             .DiscountType(DiscountType.DiscountBySum)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     break;
@@ -512,14 +512,14 @@ public static partial class FormatReceiptService
                     {
                         lastItemForMarkup.Sale = FreeSale.CreateBuilderFromSale((FreeSale)lastItemForMarkup.Sale!)
                             .DiscountType(DiscountType.SurchargeByPercentage)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     else
                     {
                         lastItemForMarkup.Subtotal = Subtotal.CreateBuilder()
                             .DiscountType(DiscountType.SurchargeByPercentage)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     break;
@@ -533,14 +533,14 @@ public static partial class FormatReceiptService
                     {
                         lastItemForValueMarkup.Sale = FreeSale.CreateBuilderFromSale((FreeSale)lastItemForValueMarkup.Sale!)
                             .DiscountType(DiscountType.SurchargeBySum)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     else
                     {
                         lastItemForValueMarkup.Subtotal = Subtotal.CreateBuilder()
                             .DiscountType(DiscountType.SurchargeBySum)
-                            .DiscountValue(decimal.Parse(parts[1]) / 100)
+                            .DiscountValue(decimal.Parse(parts[1], CultureInfo.InvariantCulture) / 100)
                             .Build();
                     }
                     break;
@@ -575,7 +575,7 @@ public static partial class FormatReceiptService
                             Type = LegacyFiscalReceiptItemType.Payment,
                             Payment = Payment.CreateBuilder()
                                 .PaymentMode(int.Parse(parts[1]) - 1)
-                                .Amount(decimal.Parse(parts[2]) / 100)
+                                .Amount(decimal.Parse(parts[2], CultureInfo.InvariantCulture) / 100)
                                 .Build()
                         });
                     }
