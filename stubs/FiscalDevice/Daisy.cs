@@ -10,8 +10,6 @@ namespace FiscalDevice;
 /// Request: 01, LEN (one byte, 0x20 + bytes LEN..05), SEQ, CMD (one byte), DATA (',' between
 /// fields), 05, BCC (4 bytes 0x30+digit, sum LEN..05), 03.
 /// Reply: 01 LEN SEQ CMD DATA 04 six status bytes (the 4th carries the error in its low 7 bits) 05 BCC 03.
-/// The host splits the reply's hex text on "05" and "04" without byte alignment, so reply data
-/// is kept to digits, signs, points, commas and single letters after the CMD byte.
 /// </summary>
 sealed class Daisy : Protocol
 {

@@ -591,7 +591,7 @@ public class DaisyCommunicationService : ISerialCommunicationService
             int dataStartIndex = isNewFormat ? 8 : 6;
             // Everything before the first 05 is data plus status; a frame with no 05 at all yields
             // null. A data byte that happens to be 0x05 would also split here.
-            string[] parts = cleanedResponse[dataStartIndex..].Split("05");
+            string[] parts = SplitOnByte(cleanedResponse[dataStartIndex..], "05");
             if (parts.Length < 2)
             {
                 return null;
@@ -599,7 +599,7 @@ public class DaisyCommunicationService : ISerialCommunicationService
 
             // 04 separates the data field from the status bytes; without it the frame has no
             // status and is treated as invalid.
-            string[] dataAndStatus = parts[0].Split("04");
+            string[] dataAndStatus = SplitOnByte(parts[0], "04");
             if (dataAndStatus.Length < 2)
             {
                 return null;
@@ -624,7 +624,7 @@ public class DaisyCommunicationService : ISerialCommunicationService
             }
 
             // Convert data field from hex to string array
-            string[] dataArray = dataField.Split("2C")
+            string[] dataArray = SplitOnByte(dataField, "2C")
                 .Select(hex => hex.Length > 0 ? ConvertHexToAscii(hex) : string.Empty)
                 .ToArray();
 
@@ -638,6 +638,22 @@ public class DaisyCommunicationService : ISerialCommunicationService
         {
             return null;
         }
+    }
+
+    private static string[] SplitOnByte(string hex, string separator)
+    {
+        var parts = new List<string>();
+        int start = 0;
+        for (int i = 0; i + 1 < hex.Length; i += 2)
+        {
+            if (hex.Substring(i, 2) == separator)
+            {
+                parts.Add(hex[start..i]);
+                start = i + 2;
+            }
+        }
+        parts.Add(hex[start..]);
+        return parts.ToArray();
     }
 
     private static bool TryParseDaisyTextReportChunk(string response, out int? lineNumber, out string? text)
@@ -761,6 +777,7 @@ public class DaisyCommunicationService : ISerialCommunicationService
         string command = DaisyCommandGenerator.GenerateCommand(
             sequence, DaisyCommands.FD_ERROR_DESCRIPTION.Code, 
             ConvertTextToHex($"{errorNumber}"));
+        sequence.Next();
         _logger.LogTrace("Daisy: get-error-description sending {Command}", command);
         try
         {
