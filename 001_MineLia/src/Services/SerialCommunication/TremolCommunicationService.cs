@@ -704,12 +704,12 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
         {
           if (bytes[i] == 0x3B)
           {
-            fields.Add(Encoding.UTF8.GetString(bytes, fieldStart, i - fieldStart));
+            fields.Add(DecodeField(bytes, fieldStart, i - fieldStart));
             fieldStart = i + 1;
           }
         }
         if (fieldStart < dataEnd)
-          fields.Add(Encoding.UTF8.GetString(bytes, fieldStart, dataEnd - fieldStart));
+          fields.Add(DecodeField(bytes, fieldStart, dataEnd - fieldStart));
 
         return new DeviceResponse
         {
@@ -724,6 +724,14 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
     {
       return null;
     }
+  }
+
+  private static string DecodeField(byte[] bytes, int start, int length)
+  {
+    // A lone byte of 0x80 or above is not valid UTF-8, so its raw value is kept as the char code.
+    if (length == 1 && bytes[start] >= 0x80)
+      return ((char)bytes[start]).ToString();
+    return Encoding.UTF8.GetString(bytes, start, length);
   }
 
   /// <summary>
