@@ -77,6 +77,7 @@ public sealed class ShopifyGatewayService : IAsyncDisposable
                 // No cash register asked → no Shopify link. The module stays idle until the POS
                 // hands us a serial number; it becomes a store connector from that point on.
                 _logger.LogInformation("ShopifyGateway: no cash register connected, staying idle");
+                await StopLoopAsync();
                 _config = null;
                 RaiseStatus();
                 return;
@@ -95,9 +96,10 @@ public sealed class ShopifyGatewayService : IAsyncDisposable
             // credentials update made while stopped is not lost to a reload.
             _config ??= await _configStore.LoadForSerialAsync(serial);
 
-            // An already running loop is left alone, which makes repeated StartAsync calls for the
-            // same serial harmless.
-            if (_loopTask is not null) return;
+            // A running loop, or a finished one whose hub is still up, is left alone, which makes
+            // repeated StartAsync calls for the same serial harmless.
+            if (_loopTask is not null && (!_loopTask.IsCompleted || _hub?.State != HubConnectionState.Disconnected)) return;
+            if (_loopTask is not null) await StopLoopAsync();
             StartLoop();
         }
         finally
