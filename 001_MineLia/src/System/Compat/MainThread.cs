@@ -37,7 +37,7 @@ public static class MainThread
     public static async Task<T> InvokeOnMainThreadAsync<T>(Func<Task<T>> action)
     {
         T? result = default;
-        await InvokeOnMainThreadAsync(async () => result = await action());
+        await InvokeOnMainThreadAsync(async () => { result = await action(); });
         return result!;
     }
 }
