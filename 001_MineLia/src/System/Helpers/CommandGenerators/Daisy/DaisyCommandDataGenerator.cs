@@ -138,27 +138,15 @@ public static class DaisyCommandDataGenerator
             $"{HexConverter.ConvertTextToHex($"{barCode.GetTypeForDaisy()}")}";
         commandData += $" 2C {HexConverter.ConvertTextToHex(barCode.Data)}";
         // The options block is added only when at least one option is set. It is written after a
-        // tab, with options separated by commas. Unset options are left out, not left empty, so
-        // later options move forward in the list.
+        // tab, with options separated by commas. Unset options are sent as empty fields, so each
+        // option keeps its position in the list.
         if (barCode.Position is not null || barCode.Scale is not null || barCode.Height is not null || barCode.PrintText is not null)
         {
             List<string> options = [];
-            if (barCode.Position is not null)
-            {
-                options.Add(HexConverter.ConvertTextToHex($"{(int)barCode.Position}"));
-            }
-            if (barCode.Scale is not null)
-            {
-                options.Add(HexConverter.ConvertTextToHex($"{barCode.Scale}"));
-            }
-            if (barCode.Height is not null)
-            {
-                options.Add(HexConverter.ConvertTextToHex($"{barCode.Height}"));
-            }
-            if (barCode.PrintText is not null)
-            {
-                options.Add(barCode.PrintText.Value ? "31" : "30");
-            }
+            options.Add(barCode.Position is not null ? HexConverter.ConvertTextToHex($"{(int)barCode.Position}") : "");
+            options.Add(barCode.Scale is not null ? HexConverter.ConvertTextToHex($"{barCode.Scale}") : "");
+            options.Add(barCode.Height is not null ? HexConverter.ConvertTextToHex($"{barCode.Height}") : "");
+            options.Add(barCode.PrintText is not null ? (barCode.PrintText.Value ? "31" : "30") : "");
             commandData += $" 09 {string.Join(" 2C ", options)}";
         }
 
