@@ -207,7 +207,15 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
 
         SelectDevice(storedDevice);
 
-        if (!await ConnectInternalAsync(9600, null, persistDevice: false)) return false;
+        try
+        {
+            if (!await ConnectInternalAsync(9600, null, persistDevice: false)) return false;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Serial retry: connect threw for {Port}", storedDevice.PortName);
+            return false;
+        }
 
         try
         {

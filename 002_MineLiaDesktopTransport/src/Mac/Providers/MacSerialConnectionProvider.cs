@@ -223,8 +223,16 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
         if (device == null)
             return false;
         SelectDevice(device);
-        if (!await ConnectInternalAsync(9600, null, persistDevice: false))
+        try
+        {
+            if (!await ConnectInternalAsync(9600, null, persistDevice: false))
+                return false;
+        }
+        catch
+        {
+            // The port was already closed before the throw.
             return false;
+        }
         try
         {
             if (await TestDeviceConnectionAsync())
