@@ -325,6 +325,12 @@ public class LinuxBluetoothService : IBluetoothService
             _logProvider.AddSentLog(hexCommand, ConnectedDevice?.Name ?? "Unknown Device");
             return true;
         }
+        catch (FormatException ex)
+        {
+            _logger.LogWarning(ex, "BT send rejected: invalid hex command");
+            OnErrorOccurred($"Failed to send hex command: {ex.Message}");
+            return false;
+        }
         catch (Exception ex)
         {
             // A write failure while connected is treated as a lost link. The stream is torn down

@@ -296,6 +296,12 @@ namespace MineLia.Desktop.Transport.Linux.Services
 
                 return true;
             }
+            catch (FormatException ex)
+            {
+                _logger.LogWarning(ex, "Serial send rejected: invalid hex command");
+                OnErrorOccurred($"Failed to send hex command: {ex.Message}");
+                return false;
+            }
             catch (Exception ex)
             {
                 // Either a genuine write failure on an open port (driver dropped the USB device mid-send) or a send

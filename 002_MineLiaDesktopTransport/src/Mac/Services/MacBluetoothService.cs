@@ -226,6 +226,11 @@ public class MacBluetoothService : IBluetoothService
             _logProvider.AddSentLog(hexCommand, _connectedDevice?.Name ?? "Unknown Device");
             return true;
         }
+        catch (FormatException ex)
+        {
+            OnErrorOccurred("Failed to send hex command: " + ex.Message);
+            return false;
+        }
         catch (Exception ex)
         {
             if (IsConnected)
