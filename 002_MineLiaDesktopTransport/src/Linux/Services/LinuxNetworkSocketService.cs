@@ -334,6 +334,7 @@ public class LinuxNetworkSocketService : INetworkSocketService
     /// <inheritdoc />
     public void StopListening()
     {
+        bool wasConnected = IsConnected;
         IsConnected = false; // Causes loop to exit at next iteration
         CancelListenLoop();
 
@@ -350,6 +351,9 @@ public class LinuxNetworkSocketService : INetworkSocketService
             }
             _listeningTask = null;
         }
+
+        // Stopping the listener alone leaves the socket open, so the connection state is restored.
+        IsConnected = wasConnected;
     }
 
     /// <summary>
