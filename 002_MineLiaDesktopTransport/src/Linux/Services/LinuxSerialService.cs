@@ -485,7 +485,8 @@ namespace MineLia.Desktop.Transport.Linux.Services
         public void StopListening()
         {
             // Clearing the flag makes the read loop's condition fail even if it misses the
-            // cancellation.
+            // cancellation. The previous value is restored once the loop has been stopped.
+            var wasConnected = IsConnected;
             IsConnected = false;
 
             if (_listeningCancellationTokenSource != null)
@@ -509,6 +510,8 @@ namespace MineLia.Desktop.Transport.Linux.Services
                 }
                 _listeningTask = null;
             }
+
+            IsConnected = wasConnected;
         }
 
         /// <summary>
