@@ -32,8 +32,8 @@ public sealed class MacKeychainSecureStorageBackend : ISecureStorageBackend
             var v = stdout.TrimEnd('\n', '\r');
             return Task.FromResult<string?>(v.Length == 0 ? null : v);
         }
-        // exit 44 = item not found (normal for a first read). Any other failure (keychain locked, etc.) → try the file fallback.
-        return exit == 44 ? Task.FromResult<string?>(null) : _fallback.GetAsync(key);
+        // exit 44 = item not found (normal for a first read, or the value went to the file store). Any failure → try the file fallback.
+        return _fallback.GetAsync(key);
     }
 
     public async Task SetAsync(string key, string value)
@@ -41,7 +41,7 @@ public sealed class MacKeychainSecureStorageBackend : ISecureStorageBackend
         // -U = create or update the item with this exact account name.
         var (exit, _, _) = Run("add-generic-password", "-U", "-s", Service, "-a", key, "-w", value);
         // A failed keychain write is redirected to the file store, and GetAsync reads that store
-        // only when the keychain fails with a code other than 44.
+        // whenever the keychain has no value to return.
         if (exit != 0)
             await _fallback.SetAsync(key, value);
     }
