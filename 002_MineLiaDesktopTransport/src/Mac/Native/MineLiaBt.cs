@@ -67,14 +67,14 @@ internal static partial class MineLiaBt
     internal static partial int Send(int handle, [In] byte[] data, int length);
 
     // Entry point `flbt_set_data_callback`.
-    [LibraryImport(LibName, EntryPoint = "flbt_set_data_callback")]
-    internal static partial void SetDataCallback(int handle,
+    [DllImport(LibName, EntryPoint = "flbt_set_data_callback")]
+    internal static extern void SetDataCallback(int handle,
         [MarshalAs(UnmanagedType.FunctionPtr)] OnDataFn cb,
         IntPtr ctx);
 
     // Entry point `flbt_set_disconnect_callback`.
-    [LibraryImport(LibName, EntryPoint = "flbt_set_disconnect_callback")]
-    internal static partial void SetDisconnectCallback(int handle,
+    [DllImport(LibName, EntryPoint = "flbt_set_disconnect_callback")]
+    internal static extern void SetDisconnectCallback(int handle,
         [MarshalAs(UnmanagedType.FunctionPtr)] OnDisconnectFn cb,
         IntPtr ctx);
 
