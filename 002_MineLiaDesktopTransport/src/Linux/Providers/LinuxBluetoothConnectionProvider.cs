@@ -535,6 +535,10 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
                 }
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException ex)
         {
             throw new DeviceException(ex.Message, ex.ResponseCode);
@@ -614,6 +618,10 @@ public class LinuxBluetoothConnectionProvider : ConnectionProvider, IBluetoothCo
                 if (dataHandler != null)
                     _bluetoothService.DataReceived -= dataHandler;
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException ex)
         {

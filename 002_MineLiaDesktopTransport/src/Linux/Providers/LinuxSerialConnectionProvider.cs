@@ -414,7 +414,8 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
             bool success;
 
             // The open port is reused only if all of these hold: same port, same baud rate, and a
-            // communication service already chosen. Otherwise it is reopened and tested again.
+            // communication service already chosen. Otherwise it is reopened. Either way it is
+            // tested again.
             bool alreadyConnectedAtBaud = _serialService.IsConnected
                 && _serialService is LinuxSerialService alreadyLinuxService
                 && alreadyLinuxService.CurrentBaudRate == baudRate
@@ -424,7 +425,7 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
             if (alreadyConnectedAtBaud)
             {
                 _logger.LogInformation("Serial connect: already connected to {Port} @ {Baud}, reusing", SelectedDevice.PortName, baudRate);
-                success = true;
+                success = await TestDeviceConnectionAsync();
             }
             else
             {
@@ -589,6 +590,10 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
                 }
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException ex)
         {
             throw new DeviceException(ex.Message, ex.ResponseCode);
@@ -673,6 +678,10 @@ public class LinuxSerialConnectionProvider : ConnectionProvider, ISerialConnecti
                     _serialService.DataReceived -= dataHandler;
                 }
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException ex)
         {

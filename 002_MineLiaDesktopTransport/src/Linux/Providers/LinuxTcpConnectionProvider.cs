@@ -432,6 +432,10 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                     _socketService.DataReceived -= dataHandler;
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException ex)
         {
             throw new DeviceException(ex.Message, ex.ResponseCode);
@@ -512,6 +516,10 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                 if (dataHandler != null)
                     _socketService.DataReceived -= dataHandler;
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException ex)
         {

@@ -494,6 +494,10 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
                 }
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException ex)
         {
             throw new DeviceException(ex.Message, ex.ResponseCode);
@@ -573,6 +577,10 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
                 if (dataHandler != null)
                     _bluetoothService.DataReceived -= dataHandler;
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException ex)
         {

@@ -394,10 +394,11 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
             // Check if port is already connected with the same baud rate
             if (_serialService.IsConnected && 
                 _serialService is Services.MacSerialService macSerialServiceCheck &&
-                macSerialServiceCheck.CurrentBaudRate == baudRate)
+                macSerialServiceCheck.CurrentBaudRate == baudRate &&
+                string.Equals(_serialService.ConnectedDevice?.PortName, SelectedDevice.PortName, StringComparison.OrdinalIgnoreCase))
             {
-                // Port already connected with correct baud rate - reuse it
-                success = true;
+                // Same port already connected with correct baud rate - reuse it, but detect the device again
+                success = await TestDeviceConnectionAsync();
             }
             else
             {
@@ -544,6 +545,10 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
                     _serialService.DataReceived -= dataHandler;
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException de)
         {
             // Re-wrap to preserve ResponseCode
@@ -626,6 +631,10 @@ public class MacSerialConnectionProvider : ConnectionProvider, ISerialConnection
                 if (dataHandler != null)
                     _serialService.DataReceived -= dataHandler;
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException de)
         {

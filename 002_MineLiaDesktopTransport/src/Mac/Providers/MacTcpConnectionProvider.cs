@@ -536,6 +536,10 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
                     _socketService.DataReceived -= dataHandler;
             }
         }
+        catch (DeviceConnectionException)
+        {
+            throw;
+        }
         catch (DeviceException ex)
         {
             throw new DeviceException(ex.Message, ex.ResponseCode);
@@ -630,6 +634,10 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
                 if (dataHandler != null)
                     _socketService.DataReceived -= dataHandler;
             }
+        }
+        catch (DeviceConnectionException)
+        {
+            throw;
         }
         catch (DeviceException ex)
         {
