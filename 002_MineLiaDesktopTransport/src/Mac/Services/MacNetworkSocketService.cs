@@ -291,9 +291,6 @@ public class MacNetworkSocketService : INetworkSocketService
 
     public void StopListening()
     {
-        // Clearing IsConnected here means StopListening ends the session as far as every
-        // IsConnected check is concerned, not just the loop.
-        IsConnected = false;
         CancelListenLoop();
         if (_listeningTask != null)
         {

@@ -319,7 +319,6 @@ public class MacSerialService : ISerialService
 
     public void StopListening()
     {
-        IsConnected = false;
         CancelListenLoop();
         if (_listeningTask != null)
         {
