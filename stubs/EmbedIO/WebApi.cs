@@ -127,8 +127,9 @@ public sealed class WebApiModule(string baseRoute) : WebModuleBase(baseRoute)
     }
 
     /// <summary>
-    /// A route segment of the parameter's name wins; otherwise [JsonData] / [FormData] (on the method
-    /// or on the base method it overrides) read the body; anything else gets its default.
+    /// [JsonData] / [FormData] (on the method or on the base method it overrides) read the body, as
+    /// the library's request-data attributes come first; otherwise a route segment of the
+    /// parameter's name binds; anything else gets its default.
     /// </summary>
     private static async Task<object?[]> BindArgumentsAsync(MethodInfo method, Dictionary<string, string> values, HttpContextImpl context)
     {
@@ -142,12 +143,12 @@ public sealed class WebApiModule(string baseRoute) : WebModuleBase(baseRoute)
             bool Has<TAttribute>() where TAttribute : Attribute =>
                 parameter.IsDefined(typeof(TAttribute), false) || baseParameters[i].IsDefined(typeof(TAttribute), false);
 
-            if (parameter.Name is not null && values.TryGetValue(parameter.Name, out var raw))
-                arguments[i] = ConvertRouteValue(raw, type, parameter.Name);
-            else if (Has<FormDataAttribute>() && context.Http.Request.HasFormContentType)
+            if (Has<FormDataAttribute>() && context.Http.Request.HasFormContentType)
                 arguments[i] = await ReadFormAsync(context, type);
             else if (Has<JsonDataAttribute>() || Has<FormDataAttribute>())
                 arguments[i] = Deserialize(await context.ReadBodyAsync(), type);
+            else if (parameter.Name is not null && values.TryGetValue(parameter.Name, out var raw))
+                arguments[i] = ConvertRouteValue(raw, type, parameter.Name);
             else
                 arguments[i] = parameter.HasDefaultValue ? parameter.DefaultValue : DefaultOf(type);
         }

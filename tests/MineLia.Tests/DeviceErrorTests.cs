@@ -76,6 +76,10 @@ public class DeviceErrorTests
             Assert.True(rig.Device.ReceivedCommands.Contains("35 0|25.65"), string.Join(" / ", rig.Device.ReceivedCommands));
             await rig.DataAsync("report-z");
             Assert.Equal(25.65m, (await rig.DataAsync("ask-for-z-report-structured-information/1", "GET")).GetProperty("TaxTotal").GetDecimal());
+
+            // A FiscalNet price with a fraction: 1000.0 bani sells at 10.0, not 100.
+            await rig.CallAsync("Receipt", new[] { "S^PRODUS^1000.0^1000^BUC^1^1", "P^1^1000" });
+            Assert.Contains("31 PRODUS|1|10.0|1|||1|BUC", rig.Device.ReceivedCommands);
         }
         finally
         {
