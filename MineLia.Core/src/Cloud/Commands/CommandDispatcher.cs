@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace MineLia.Cloud.Commands;
 
 /// <summary>
-/// M6 – Resolves the handler for a <c>command:received</c> envelope and runs it inside
+/// Resolves the handler for a <c>command:received</c> envelope and runs it inside
 /// <see cref="CommandExecutionGate"/>. Unknown command types short-circuit with a 404
 /// envelope. Handler exceptions are caught after the gate releases and mapped to
 /// cancelled (499), invalid payload (400) or internal error (500) envelopes.

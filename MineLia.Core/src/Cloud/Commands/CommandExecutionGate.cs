@@ -1,7 +1,7 @@
 namespace MineLia.Cloud.Commands;
 
 /// <summary>
-/// M6 – Serialises command execution against the device. FL's single WebSocket
+/// Serialises command execution against the device. FL's single WebSocket
 /// <c>OnMessage</c> callback is the only caller for now; a single-permit semaphore
 /// expresses "one hand with the printer" without forbidding a future parallel caller.
 /// </summary>

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace MineLia.Cloud.Commands;
 
 /// <summary>
-/// M6 – Resolves <see cref="ICommandHandler"/> implementations from DI and exposes a
+/// Resolves <see cref="ICommandHandler"/> implementations from DI and exposes a
 /// case-insensitive lookup by <see cref="ICommandHandler.CommandType"/>. The dictionary is
 /// materialised lazily on the first lookup, because registering this singleton in
 /// <c>BootstrapManager</c> runs before the handler registrations: calling

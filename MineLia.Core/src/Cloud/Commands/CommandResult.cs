@@ -1,9 +1,9 @@
 namespace MineLia.Cloud.Commands;
 
 /// <summary>
-/// M6 – Synchronous outcome of a handler invocation. <c>CommandsCommunicationService</c>
+/// Synchronous outcome of a handler invocation. <c>CommandsCommunicationService</c>
 /// wraps this into the <c>command:result</c> envelope (with httpResponse + durationMs) so
-/// handlers stay unaware of M9 transport details.
+/// handlers stay unaware of transport details.
 /// </summary>
 public readonly record struct CommandResult(
     int StatusCode,

@@ -1,7 +1,7 @@
 namespace MineLia.Cloud.Commands.Handlers;
 
 /// <summary>
-/// M6 – Health-check handler. Echoes the payload so operators can verify reachability
+/// Health-check handler. Echoes the payload so operators can verify reachability
 /// when wiring a tunnel. Returns <c>{"pong":true}</c> if the payload is blank so the
 /// reply stays well-formed for <c>command:result</c>.
 /// </summary>

@@ -8,9 +8,9 @@ using Newtonsoft.Json;
 namespace MineLia.Cloud.Commands.Handlers;
 
 /// <summary>
-/// M6 – Bridges cloud command routing (M5 <c>commandType</c>) to the same
+/// Bridges cloud command routing (<c>commandType</c>) to the same
 /// <see cref="DeviceCommandService.PrintFiscalReceiptAsync"/> the HTTP handler uses. Implements
-/// RULE_10 cancel-after-error so the OnMessage gate releases cleanly on every failure.
+/// cancel-after-error so the OnMessage gate releases cleanly on every failure.
 /// </summary>
 public sealed class PrintFiscalReceiptCommandHandler : ICommandHandler
 {
