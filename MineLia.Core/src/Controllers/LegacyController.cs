@@ -95,7 +95,7 @@ public class LegacyController : LegacyApiController
         {
             DTOs.App.Responses.DeviceResponse result = await command.Invoke();
             // Tremol's close reply carries the receipt number at [19]; other replies at [0].
-            int receiptNumberIndex = isFiscalReceipt && CashRegisterTypeResolver.Resolve() is CashRegisterType.Tremol ? 19 : 0;
+            int receiptNumberIndex = isFiscalReceipt && CashRegisterTypeResolver.Resolve() is CashRegisterType.Tremol ? DeviceCommandService.TremolStatusReceiptNumberIndex : 0;
             
             return new FiscalNetResponse
             {

@@ -30,7 +30,7 @@ public class DeviceCommandService : IDisposable
     // the finalized-payment flag and (in the close response) the receipt number.
     private static readonly int[] TremolStatusVatIndices = [2, 3, 4, 14, 15, 16, 17, 18];
     private const int TremolStatusFinalizedPaymentIndex = 9;
-    private const int TremolStatusReceiptNumberIndex = 19;
+    internal const int TremolStatusReceiptNumberIndex = 19;
 
     /// <summary>
     /// One sequence is shared by all commands on this instance, so overlapping calls would
