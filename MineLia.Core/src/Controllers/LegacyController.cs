@@ -115,9 +115,9 @@ public class LegacyController : LegacyApiController
                 // error code still comes from the first exception.
                 await DeviceExceptionHandler.HandleDeviceExceptionAsync(ex, _deviceCommandService, isFiscalReceipt, shouldCancelFiscalReceipt);
             }
-            catch (Exception specialEx)
+            catch (Exception recoveryEx)
             {
-                errorMessage = specialEx.Message;
+                errorMessage = recoveryEx.Message;
             }
             
              return new FiscalNetResponse

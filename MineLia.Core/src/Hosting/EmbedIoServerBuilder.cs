@@ -43,7 +43,7 @@ public static class EmbedIoServerBuilder
         // All requests share one gate, so device commands run one at a time.
         server.WithModule(new SerialExecutionMiddleware(executionGate, "/"));
 
-        server.WithWebApi("/api", s => ConfigureApi(s, logger));
+        server.WithWebApi("/api", apiModule => ConfigureApi(apiModule, logger));
 
         return server;
     }
@@ -64,7 +64,7 @@ public static class EmbedIoServerBuilder
         server.WithModule(new LicensingGateMiddleware("/"));
         server.WithModule(new SerialExecutionMiddleware(executionGate, "/"));
 
-        server.WithWebApi("/api", s => ConfigureApi(s, logger));
+        server.WithWebApi("/api", apiModule => ConfigureApi(apiModule, logger));
 
         return server;
     }
@@ -75,16 +75,16 @@ public static class EmbedIoServerBuilder
         server.HandleHttpException(async (context, httpException) => await HandleHttpExceptionAsync(context, httpException, logger));
     }
 
-    private static void ConfigureApi(WebApiModule s, ILogger logger)
+    private static void ConfigureApi(WebApiModule apiModule, ILogger logger)
     {
-        s.WithController<DeviceCommunicationController>();
-        s.WithController<NetworkController>();
-        s.WithController<ShopifyController>();
-        s.WithController<LegacyController>();
+        apiModule.WithController<DeviceCommunicationController>();
+        apiModule.WithController<NetworkController>();
+        apiModule.WithController<ShopifyController>();
+        apiModule.WithController<LegacyController>();
         // The Web API module keeps its own handlers; without these, controller exceptions would
         // use the module's default handling.
-        s.OnUnhandledException = (context, exception) => HandleUnhandledExceptionAsync(context, exception, logger);
-        s.HandleHttpException(async (context, httpException) => await HandleHttpExceptionAsync(context, httpException, logger));
+        apiModule.OnUnhandledException = (context, exception) => HandleUnhandledExceptionAsync(context, exception, logger);
+        apiModule.HandleHttpException(async (context, httpException) => await HandleHttpExceptionAsync(context, httpException, logger));
     }
 
     private static async Task HandleHttpExceptionAsync(IHttpContext context, IHttpException httpException, ILogger logger)

@@ -22,7 +22,7 @@ public sealed class ShopifyGatewayConfigStore
         var operatorPassword = await SecureStorage.Default.GetAsync(Key(serialNumber, SECRET_OPERATOR_PASSWORD_SUFFIX));
         // A missing or malformed stored id becomes null instead of throwing, so a half-written or
         // absent entry loads as "not registered".
-        Guid? credentialId = Guid.TryParse(idRaw, out var g) ? g : null;
+        Guid? credentialId = Guid.TryParse(idRaw, out var parsedId) ? parsedId : null;
         // Blank or whitespace-only values come back as null, so callers only need a null check to
         // tell whether a value is set.
         return new ShopifyGatewayConfig(

@@ -467,9 +467,9 @@ public sealed class ShopifyGatewayService : IAsyncDisposable
     }
 
     /// <summary>A transient failure (an unreachable hub, a bad handshake) backs off exponentially,
-    /// capped at <see cref="RetryDelay"/> — a tight reconnect loop buys nothing and churns servers.</summary>
+    /// capped at <see cref="MaxConnectDelay"/> — a tight reconnect loop buys nothing and churns servers.</summary>
     private static TimeSpan NextConnectDelay(int attempt) =>
-        TimeSpan.FromSeconds(Math.Min(RetryDelay.TotalSeconds, Math.Pow(2, attempt)));
+        TimeSpan.FromSeconds(Math.Min(MaxConnectDelay.TotalSeconds, Math.Pow(2, attempt)));
 
     private void EnsureHubBuilt()
     {
@@ -714,7 +714,7 @@ public sealed class ShopifyGatewayService : IAsyncDisposable
         GC.SuppressFinalize(this);
     }
 
-    private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MaxConnectDelay = TimeSpan.FromSeconds(30);
 
     /// <summary>Reconnect back-off: quick first tries (a redeploy is short), then progressively
     /// calmer. Never gives up — the window where the agent is offline must be self-healing.</summary>

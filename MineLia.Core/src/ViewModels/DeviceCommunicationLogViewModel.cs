@@ -47,7 +47,7 @@ namespace MineLia.ViewModels
                 // does nothing.
                 if (SetProperty(ref _selectedDirection, value))
                 {
-                    FilterLogs();
+                    NotifyLogsChanged();
                 }
             }
         }
@@ -60,7 +60,7 @@ namespace MineLia.ViewModels
             {
                 if (SetProperty(ref _selectedDevice, value))
                 {
-                    FilterLogs();
+                    NotifyLogsChanged();
                 }
             }
         }
@@ -102,7 +102,7 @@ namespace MineLia.ViewModels
             OnPropertyChanged(nameof(Logs));
         }
 
-        private void FilterLogs()
+        private void NotifyLogsChanged()
         {
             // Only tells the view to read Logs again; the filtering itself happens in
             // GetFilteredLogs.

@@ -91,12 +91,12 @@ public abstract class ConnectionProvider : IDisposable
     {
         // The fiscal cancel and non-fiscal close run together; each one reports false instead of
         // throwing.
-        bool[] cancelFiscal = await Task.WhenAll(
+        bool[] cleanupResults = await Task.WhenAll(
             TryCancelFiscalReceiptAsync(communicationService),
             TryCloseNonFiscalReceiptAsync(communicationService));
         // Recovery counts as applied when either close succeeded, for example true/false gives
         // true.
-        return cancelFiscal.Length >= 2 && (cancelFiscal[0] || cancelFiscal[1]);
+        return cleanupResults.Length >= 2 && (cleanupResults[0] || cleanupResults[1]);
     }
 
     private static async Task<bool> TryCancelFiscalReceiptAsync(ISerialCommunicationService communicationService)
