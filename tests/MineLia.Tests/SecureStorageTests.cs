@@ -71,7 +71,7 @@ public class SecureStorageTests
             await SecureStorage.Default.SetAsync("lan_device_ip", "127.0.0.1");
             await secrets.SetWindowsFilePrintingPathAsync("/b");
             await secrets.LoadSecretsAsync();
-            secrets.ClearAllSecureStorageAsync();
+            secrets.ClearAllSecureStorage();
             Assert.Equal(["/a", null, "/b", null], changes);
             Assert.Equal(1, cleared);
             Assert.False(secrets.IsInitialized);

@@ -328,9 +328,7 @@ public class DeviceCommandService : IDisposable
             var status = await TryReadFiscalStatusAsync();
             if (status is not null)
             {
-                var (summed, breakdown) = SumTremolVatGroups(status);
-                total = summed;
-                vatBreakdown = breakdown;
+                (total, vatBreakdown) = SumTremolVatGroups(status);
                 // Only the exact value "1", after trimming, counts as finalized; any other value
                 // or a missing field gives false, while a failed status read leaves it null.
                 paymentFinalized = ReadTremolField(status, TremolStatusFinalizedPaymentIndex)?.Trim() == "1";
@@ -449,30 +447,30 @@ public class DeviceCommandService : IDisposable
     private static string? ReadTremolField(DeviceResponse response, int index) =>
         index < 0 || index >= response.ResponseData.Length ? null : response.ResponseData[index];
 
-    public async Task<DeviceResponse> PrintLegacyReceiptAsync(LegacyFiscalReceipt legacyFiscalNetReceipt)
+    public async Task<DeviceResponse> PrintLegacyReceiptAsync(LegacyFiscalReceipt legacyReceipt)
     {
         CheckCommunicationServiceStarted();
 
-        return legacyFiscalNetReceipt.Type switch
+        return legacyReceipt.Type switch
         {
-            LegacyFiscalReceiptType.Fiscal =>  await PrintLegacyFiscalReceiptAsync(legacyFiscalNetReceipt),
-            LegacyFiscalReceiptType.NonFiscal => await PrintLegacyNonFiscalReceiptAsync(legacyFiscalNetReceipt),
+            LegacyFiscalReceiptType.Fiscal =>  await PrintLegacyFiscalReceiptAsync(legacyReceipt),
+            LegacyFiscalReceiptType.NonFiscal => await PrintLegacyNonFiscalReceiptAsync(legacyReceipt),
             LegacyFiscalReceiptType.ReportZ =>  await PrintLegacyReportZAsync(),
             LegacyFiscalReceiptType.ReportX =>  await PrintLegacyReportXAsync(),
-            LegacyFiscalReceiptType.Display => await PrintLegacyDisplayAsync(legacyFiscalNetReceipt.Display),
+            LegacyFiscalReceiptType.Display => await PrintLegacyDisplayAsync(legacyReceipt.Display),
             LegacyFiscalReceiptType.CopyOfLastFiscalReceipt =>  await PrintLegacyCopyOfLastFiscalReceiptAsync(),
-            LegacyFiscalReceiptType.CashIn =>  await PrintLegacyCashInOutAsync(legacyFiscalNetReceipt.CashInOut),
-            LegacyFiscalReceiptType.CashOut => await PrintLegacyCashInOutAsync(legacyFiscalNetReceipt.CashInOut),
+            LegacyFiscalReceiptType.CashIn =>  await PrintLegacyCashInOutAsync(legacyReceipt.CashInOut),
+            LegacyFiscalReceiptType.CashOut => await PrintLegacyCashInOutAsync(legacyReceipt.CashInOut),
             LegacyFiscalReceiptType.OpenDrawer => await PrintLegacyOpenDrawerAsync(),
             LegacyFiscalReceiptType.CancelLastSale => await PrintLegacyCancelLastSaleAsync(),
-            _ => throw new InvalidValueException($"Unknown receipt type: {legacyFiscalNetReceipt.Type}")
+            _ => throw new InvalidValueException($"Unknown receipt type: {legacyReceipt.Type}")
         };
     }
     
-    private async Task<DeviceResponse> PrintLegacyFiscalReceiptAsync(LegacyFiscalReceipt legacyFiscalNetReceipt)
+    private async Task<DeviceResponse> PrintLegacyFiscalReceiptAsync(LegacyFiscalReceipt legacyReceipt)
     {
         // Every sale item's VAT group must be usable on the machine.
-        await EnsureVatRatesAllowAsync(legacyFiscalNetReceipt.ReceiptItems
+        await EnsureVatRatesAllowAsync(legacyReceipt.ReceiptItems
             .Where(item => item.Type == LegacyFiscalReceiptItemType.Sale)
             .Select(item => ((FreeSale)item.Sale!).TaxCode)
             .ToArray());
@@ -487,7 +485,7 @@ public class DeviceCommandService : IDisposable
 
         await RunCommand(() => MauiProgram.SerialCommunicationService!.OpenFiscalReceiptAsync(_sequence, openFiscalReceipt), true);
         
-        foreach (var receiptItem in legacyFiscalNetReceipt.ReceiptItems)
+        foreach (var receiptItem in legacyReceipt.ReceiptItems)
         {
             switch (receiptItem.Type)
             {
@@ -516,9 +514,9 @@ public class DeviceCommandService : IDisposable
 
         // An automatic cash payment is added when the receipt has no payment items or AutoPayment
         // is set; a subtotal is sent first only if the receipt didn't include one.
-        if (legacyFiscalNetReceipt.ReceiptItems.Where(item => item.Type == LegacyFiscalReceiptItemType.Payment).ToList().Count == 0 || legacyFiscalNetReceipt.AutoPayment)
+        if (legacyReceipt.ReceiptItems.Where(item => item.Type == LegacyFiscalReceiptItemType.Payment).ToList().Count == 0 || legacyReceipt.AutoPayment)
         {
-            if (!legacyFiscalNetReceipt.ReceiptItems.Any(item => item.Type == LegacyFiscalReceiptItemType.Subtotal))
+            if (!legacyReceipt.ReceiptItems.Any(item => item.Type == LegacyFiscalReceiptItemType.Subtotal))
             {
                 await RunCommand(() => MauiProgram.SerialCommunicationService!.SubtotalAsync(_sequence, new Subtotal()), true);
             }
@@ -547,7 +545,7 @@ public class DeviceCommandService : IDisposable
         return result;
     }
 
-    private async Task<DeviceResponse> PrintLegacyNonFiscalReceiptAsync(LegacyFiscalReceipt legacyFiscalNetReceipt)
+    private async Task<DeviceResponse> PrintLegacyNonFiscalReceiptAsync(LegacyFiscalReceipt legacyReceipt)
     {
         var openNonFiscalReceipt = new OpenNonFiscalReceipt
         {
@@ -557,7 +555,7 @@ public class DeviceCommandService : IDisposable
         
         await RunCommand(() => MauiProgram.SerialCommunicationService!.OpenNonFiscalReceiptAsync(_sequence, openNonFiscalReceipt), true);
 
-        foreach (var receiptItem in legacyFiscalNetReceipt.ReceiptItems)
+        foreach (var receiptItem in legacyReceipt.ReceiptItems)
         {
             switch (receiptItem.Type)
             {
@@ -784,12 +782,12 @@ public class DeviceCommandService : IDisposable
     /// <summary>
     /// Runs a device command, retrying it once when a TREMOL device reports a failed
     /// response (<c>responseCode != 0</c>) or the command throws. When
-    /// <paramref name="shouldApplyTimeout"/> is set, TREMOL devices get a short settle delay
+    /// <paramref name="shouldApplySettleDelay"/> is set, TREMOL devices get a short settle delay
     /// after the command. If both attempts fail, the result (or exception) of the second
     /// attempt propagates.
     /// </summary>
     private static async Task<DeviceResponse> RunCommand(Func<Task<DeviceResponse>> command,
-        bool shouldApplyTimeout = false)
+        bool shouldApplySettleDelay = false)
     {
         // The brand is resolved once per call, so both attempts use the same retry rule even if
         // the resolver's answer changes during the command.
@@ -807,7 +805,7 @@ public class DeviceCommandService : IDisposable
                 var result = await command();
 
                 // TREMOL devices need a short settle delay between frames.
-                if (isTremol && shouldApplyTimeout)
+                if (isTremol && shouldApplySettleDelay)
                     await Task.Delay(500);
 
                 // A failing second Tremol attempt is returned as it is, with its non-zero response

@@ -20,7 +20,7 @@ using MineLia.Models.Texts;
 using MineLia.ShopifyGateway;
 using MineLia.Services.VatRates;
 using MineLia.System.Exceptions;
-using OpenFiscalReceiptReceiptRequest = MineLia.DTOs.App.Requests.OpenFiscalReceiptRequest;
+using OpenFiscalReceiptRequest = MineLia.DTOs.App.Requests.OpenFiscalReceiptRequest;
 
 namespace MineLia.Services;
 
@@ -48,7 +48,7 @@ public static partial class FormatReceiptService
             ? new Dictionary<decimal, SaleTaxCode>()
             : ShopifyVatRates.BuildRateMap(vatRates);
         var op = receiptOperator ?? ShopifyOperator.Fallback;
-        var receiptRequest = new OpenFiscalReceiptReceiptRequest
+        var receiptRequest = new OpenFiscalReceiptRequest
         {
             OperatorCode = op.Code,
             OperatorPassword = op.Password,
@@ -301,10 +301,10 @@ public static partial class FormatReceiptService
         // the first line, and any lines after them are ignored. All other commands fall through to
         // the line-by-line loop below.
         if (command.Equals("X", StringComparison.Ordinal))
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.ReportX, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.ReportX, [], [], false, null, null);
 
         if (command.Equals("Z", StringComparison.Ordinal))
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.ReportZ, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.ReportZ, [], [], false, null, null);
 
         if (command.Equals("MD", StringComparison.Ordinal))
         {
@@ -315,7 +315,7 @@ public static partial class FormatReceiptService
                 .LowerText(firstLine[2])
                 .Build();
 
-            return LegacyFiscalReceipt.CreateReceiptAsync(
+            return LegacyFiscalReceipt.CreateReceipt(
                 LegacyFiscalReceiptType.Display,
                 [],
                 [],
@@ -326,7 +326,7 @@ public static partial class FormatReceiptService
 
         if (command.Equals("COPIEBON", StringComparison.Ordinal))
         {
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CopyOfLastFiscalReceipt, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.CopyOfLastFiscalReceipt, [], [], false, null, null);
         }
 
         if (command.Equals("I", StringComparison.Ordinal))
@@ -336,7 +336,7 @@ public static partial class FormatReceiptService
                 .Amount(decimal.Parse(firstLine[1], CultureInfo.InvariantCulture) / 100)
                 .Build();
 
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CashIn, [], [], false, null, cashInOut);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.CashIn, [], [], false, null, cashInOut);
         }
 
         if (command.Equals("O", StringComparison.Ordinal))
@@ -346,22 +346,22 @@ public static partial class FormatReceiptService
                 .Amount(decimal.Parse(firstLine[1], CultureInfo.InvariantCulture) / 100)
                 .Build();
 
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CashOut, [], [], false, null, cashInOut);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.CashOut, [], [], false, null, cashInOut);
         }
 
         if (command.Equals("DS", StringComparison.Ordinal))
         {
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.OpenDrawer, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.OpenDrawer, [], [], false, null, null);
         }
 
         if (command.Equals("VB", StringComparison.Ordinal))
         {
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.CancelLastSale, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.CancelLastSale, [], [], false, null, null);
         }
 
         if (command.Equals("POS", StringComparison.Ordinal))
         {
-            return LegacyFiscalReceipt.CreateReceiptAsync(LegacyFiscalReceiptType.POS, [], [], false, null, null);
+            return LegacyFiscalReceipt.CreateReceipt(LegacyFiscalReceiptType.POS, [], [], false, null, null);
         }
 
         List<LegacyFiscalReceiptItem> receiptItems = [];
@@ -612,7 +612,7 @@ public static partial class FormatReceiptService
             }
         }
 
-        return LegacyFiscalReceipt.CreateReceiptAsync(
+        return LegacyFiscalReceipt.CreateReceipt(
             receiptItems.Any(item => item.Type == LegacyFiscalReceiptItemType.Sale || item.Type == LegacyFiscalReceiptItemType.Subtotal || item.Type == LegacyFiscalReceiptItemType.Payment) ? LegacyFiscalReceiptType.Fiscal : LegacyFiscalReceiptType.NonFiscal,
             receiptItems,
             [],
@@ -676,7 +676,7 @@ public static partial class FormatReceiptService
                     string taxStr = values[5];
                     string unit = values.Length >= 9 ? values[8] : "buc";
 
-                    var fsBuilder = FreeSale.CreateBuilder()
+                    var freeSaleBuilder = FreeSale.CreateBuilder()
                         .ProductName(productName.Length > 72 ? productName[..72] : productName)
                         .Void(isVoid)
                         .Price(price)
@@ -688,29 +688,29 @@ public static partial class FormatReceiptService
                     {
                         // Numeric progressive code: 1=VatA ... 8=VatH
                         int numericCode = int.Parse(taxStr.Replace("%", string.Empty, StringComparison.Ordinal));
-                        fsBuilder = numericCode switch
+                        freeSaleBuilder = numericCode switch
                         {
-                            1 => fsBuilder.TaxCode(SaleTaxCode.VatA),
-                            2 => fsBuilder.TaxCode(SaleTaxCode.VatB),
-                            3 => fsBuilder.TaxCode(SaleTaxCode.VatC),
-                            4 => fsBuilder.TaxCode(SaleTaxCode.VatD),
-                            5 => fsBuilder.TaxCode(SaleTaxCode.VatE),
-                            6 => fsBuilder.TaxCode(SaleTaxCode.VatF),
-                            7 => fsBuilder.TaxCode(SaleTaxCode.VatG),
-                            8 => fsBuilder.TaxCode(SaleTaxCode.VatH),
-                            _ => fsBuilder.TaxCode(SaleTaxCode.VatA)
+                            1 => freeSaleBuilder.TaxCode(SaleTaxCode.VatA),
+                            2 => freeSaleBuilder.TaxCode(SaleTaxCode.VatB),
+                            3 => freeSaleBuilder.TaxCode(SaleTaxCode.VatC),
+                            4 => freeSaleBuilder.TaxCode(SaleTaxCode.VatD),
+                            5 => freeSaleBuilder.TaxCode(SaleTaxCode.VatE),
+                            6 => freeSaleBuilder.TaxCode(SaleTaxCode.VatF),
+                            7 => freeSaleBuilder.TaxCode(SaleTaxCode.VatG),
+                            8 => freeSaleBuilder.TaxCode(SaleTaxCode.VatH),
+                            _ => freeSaleBuilder.TaxCode(SaleTaxCode.VatA)
                         };
                     }
                     else
                     {
                         // Percentage strings are not resolved; always default to VatA.
-                        fsBuilder.TaxCode(SaleTaxCode.VatA);
+                        freeSaleBuilder.TaxCode(SaleTaxCode.VatA);
                     }
 
                     receiptItems.Add(new LegacyFiscalReceiptItem
                     {
                         Type = LegacyFiscalReceiptItemType.Sale,
-                        Sale = fsBuilder.Build()
+                        Sale = freeSaleBuilder.Build()
                     });
                     break;
 
@@ -802,9 +802,9 @@ public static partial class FormatReceiptService
                     bool isBold = formatFlags.Contains('b', StringComparison.CurrentCulture);
                     bool isItalic = formatFlags.Contains('i', StringComparison.CurrentCulture);
                     bool isUnderline = formatFlags.Contains('u', StringComparison.CurrentCulture);
-                    int alignmentFlag = formatFlags.Contains('c', StringComparison.CurrentCulture)
-                        ? (int)TextAlignment.Center
-                        : (int)TextAlignment.Left;
+                    TextAlignment alignment = formatFlags.Contains('c', StringComparison.CurrentCulture)
+                        ? TextAlignment.Center
+                        : TextAlignment.Left;
 
                     receiptItems.Add(new LegacyFiscalReceiptItem
                     {
@@ -814,7 +814,7 @@ public static partial class FormatReceiptService
                             .Bold(isBold)
                             .Italic(isItalic)
                             .Underline(isUnderline)
-                            .Alignment((TextAlignment)alignmentFlag)
+                            .Alignment(alignment)
                             .Build()
                     });
                     break;
@@ -893,7 +893,7 @@ public static partial class FormatReceiptService
             item.Type == LegacyFiscalReceiptItemType.Subtotal ||
             item.Type == LegacyFiscalReceiptItemType.Payment);
 
-        return LegacyFiscalReceipt.CreateReceiptAsync(hasFiscalData ? LegacyFiscalReceiptType.Fiscal : LegacyFiscalReceiptType.NonFiscal, receiptItems, [], hasNotPaidAmount, null, null);
+        return LegacyFiscalReceipt.CreateReceipt(hasFiscalData ? LegacyFiscalReceiptType.Fiscal : LegacyFiscalReceiptType.NonFiscal, receiptItems, [], hasNotPaidAmount, null, null);
     }
 
     private static void ValidateLastItemForDiscountOrSurcharge(List<LegacyFiscalReceiptItem> receiptItems, string requestingCommand)

@@ -54,10 +54,9 @@ public class SecretsService
     }
 
     /// <summary>
-    /// Despite the name this runs synchronously; unlike ClearSecrets it also removes device
-    /// connection settings and resets IsInitialized.
+    /// Unlike ClearSecrets it also removes device connection settings and resets IsInitialized.
     /// </summary>
-    public void ClearAllSecureStorageAsync()
+    public void ClearAllSecureStorage()
     {
         // Clear all secure storage including device settings
         CompatSecureStorage.Default.Remove("shopify_store_url");

@@ -31,7 +31,7 @@ namespace MineLia.Models.Legacy
         /// <summary>
         /// Validates order only for Sale receipts. Other types pass their items through unchanged.
         /// </summary>
-        public static LegacyFiscalReceipt CreateReceiptAsync(
+        public static LegacyFiscalReceipt CreateReceipt(
             LegacyFiscalReceiptType type,
             IEnumerable<LegacyFiscalReceiptItem> receiptItems,
             IEnumerable<Sale> stornoSales,
@@ -111,8 +111,7 @@ namespace MineLia.Models.Legacy
             // payments must come after it.
             var itemsList = receiptItems.ToList();
             bool hasSubtotal = false;
-            // Set only by a payment, so this flag means a payment has been seen.
-            bool saleOrPaymentAfterSubtotal = false;
+            bool hasPayment = false;
             bool hasSales = false;
 
             for (int i = 0; i < itemsList.Count; i++)
@@ -124,7 +123,7 @@ namespace MineLia.Models.Legacy
                     case LegacyFiscalReceiptItemType.Sale:
                         // hasSubtotal alone already rejects this case, because a payment can only
                         // be seen after a subtotal.
-                        if (hasSubtotal || saleOrPaymentAfterSubtotal)
+                        if (hasSubtotal || hasPayment)
                         {
                             throw new InvalidValueException(
                                 $"Sales must come before subtotal and payments. Found sale after subtotal or payment at position {i}"
@@ -140,7 +139,7 @@ namespace MineLia.Models.Legacy
                                 "Only one subtotal is allowed. Found multiple subtotals."
                             );
                         }
-                        if (saleOrPaymentAfterSubtotal)
+                        if (hasPayment)
                         {
                             throw new InvalidValueException(
                                 $"Subtotal must come before payments. Found subtotal after payment at position {i}"
@@ -156,7 +155,7 @@ namespace MineLia.Models.Legacy
                                 $"Subtotal must come before payments. Found payment before subtotal at position {i}"
                             );
                         }
-                        saleOrPaymentAfterSubtotal = true;
+                        hasPayment = true;
                         break;
 
                     case LegacyFiscalReceiptItemType.Text:

@@ -811,26 +811,26 @@ public class DaisyCommunicationService : ISerialCommunicationService
             // Text starts after the header bytes: four bytes when the reply begins with the 01
             // preamble, otherwise three. This mirrors the offsets of 8 and 6 hex characters in
             // ParseResponse.
-            int separatorIndex = tokens[0].Equals("01", StringComparison.OrdinalIgnoreCase) ? 4 : 3;
-            if (tokens.Length <= separatorIndex)
+            int dataStartIndex = tokens[0].Equals("01", StringComparison.OrdinalIgnoreCase) ? 4 : 3;
+            if (tokens.Length <= dataStartIndex)
             {
                 return fallbackMessage;
             }
 
             // The 04 byte closes the data. If it is missing, or the data between the header and 04
             // is empty, the fallback message is returned.
-            int separator = Array.FindIndex(
+            int separatorIndex = Array.FindIndex(
                 tokens,
-                separatorIndex,
+                dataStartIndex,
                 static t => t.Equals("04", StringComparison.OrdinalIgnoreCase));
-            if (separator <= separatorIndex)
+            if (separatorIndex <= dataStartIndex)
             {
                 return fallbackMessage;
             }
 
             string[] textChunks = new string(
-                    tokens.Skip(separatorIndex)
-                        .Take(separator - separatorIndex)
+                    tokens.Skip(dataStartIndex)
+                        .Take(separatorIndex - dataStartIndex)
                         .Select(hex => (char)Convert.ToByte(hex, 16))
                         .ToArray())
                 .Split(',');

@@ -45,14 +45,14 @@ namespace MineLia.Services.SerialCommunication
         public async Task<DeviceResponse> OpenNonFiscalReceiptAsync(DeviceSequence sequence, OpenNonFiscalReceipt openNonFiscalReceipt)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.OPEN_NON_FISCAL_RECEIPT.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.OPEN_NON_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.OPEN_NON_FISCAL_RECEIPT.Timeout);
         }
 
         /// <inheritdoc />
         public async Task<DeviceResponse> CloseNonFiscalReceiptAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.CLOSE_NON_FISCAL_RECEIPT.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.CLOSE_NON_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.CLOSE_NON_FISCAL_RECEIPT.Timeout);
         }
 
         /// <inheritdoc />
@@ -60,14 +60,14 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateOpenFiscalReceiptData(openFiscalReceipt);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.OPEN_FISCAL_RECEIPT.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.OPEN_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.OPEN_FISCAL_RECEIPT.Timeout);
         }
 
         /// <inheritdoc />
         public async Task<DeviceResponse> CloseFiscalReceiptAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.CLOSE_FISCAL_RECEIPT.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.CLOSE_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.CLOSE_FISCAL_RECEIPT.Timeout);
         }
 
         /// <inheritdoc />
@@ -75,7 +75,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateTextData(text);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PRINT_FREE_NON_FISCAL_TEXT.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PRINT_FREE_NON_FISCAL_TEXT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PRINT_FREE_NON_FISCAL_TEXT.Timeout);
         }
 
         /// <inheritdoc />
@@ -83,7 +83,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateTextData(text);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PRINT_FISCAL_TEXT.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PRINT_FISCAL_TEXT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PRINT_FISCAL_TEXT.Timeout);
         }
 
         /// <inheritdoc />
@@ -91,7 +91,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateFreeSaleData(freeSale);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.REGISTER_SALE.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.REGISTER_SALE.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.REGISTER_SALE.Timeout);
         }
 
         /// <inheritdoc />
@@ -105,7 +105,7 @@ namespace MineLia.Services.SerialCommunication
             // PROGRAM_ITEM in READ mode returns the programmed item:
             // 1 VAT group, 2 department, 5 base price, 13 name.
             var readCommand = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PROGRAM_ITEM.Code, DatecsCommandDataGenerator.GenerateProgramItemReadData(pluSale.PluNumber));
-            var itemResponse = await ExecuteAndParseResponseAsync(sequence, readCommand, (int)DatecsCommands.PROGRAM_ITEM.Timeout);
+            var itemResponse = await ExecuteAndParseResponseAsync(sequence, readCommand, DatecsCommands.PROGRAM_ITEM.Timeout);
 
             // Index 13 (the name) is the highest field read below, so at least 14 entries are
             // needed. The check asks for 15.
@@ -120,7 +120,7 @@ namespace MineLia.Services.SerialCommunication
             // enum value for anything else, so an unknown tax group reads as a valid default
             var taxCode = int.TryParse(itemResponse.ResponseData[1], out var parsedTaxCode) && parsedTaxCode >= 1 && parsedTaxCode <= 8
                 ? (SaleTaxCode)parsedTaxCode
-                : (SaleTaxCode)1;
+                : SaleTaxCode.VatA;
 
             // The price and department are parsed with int.Parse and decimal.Parse, which throw on
             // non-numeric fields instead of falling back like the tax code does. The price is read
@@ -150,7 +150,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateSubtotalData(subtotal);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.SUBTOTAL.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.SUBTOTAL.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.SUBTOTAL.Timeout);
         }
 
         /// <inheritdoc />
@@ -158,21 +158,21 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GeneratePaymentData(payment);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PAYMENT.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PAYMENT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PAYMENT.Timeout);
         }
 
         /// <inheritdoc />
         public async Task<DeviceResponse> CancelFiscalReceiptAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.CANCEL_FISCAL_RECEIPT.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.CANCEL_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.CANCEL_FISCAL_RECEIPT.Timeout);
         }
         /// <inheritdoc />
         public async Task<DeviceResponse> PrintBarCodeAsync(DeviceSequence sequence, BarCode barCode)
         {
             var data = DatecsCommandDataGenerator.GenerateBarCodeData(barCode);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PRINT_BAR_CODE.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PRINT_BAR_CODE.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PRINT_BAR_CODE.Timeout);
         }
 
         /// <inheritdoc />
@@ -181,14 +181,14 @@ namespace MineLia.Services.SerialCommunication
             // "5A 09" and "58 09" are the hex bytes of "Z" or "X" followed by TAB. The same
             // command code serves both reports, and the letter alone selects zeroing.
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.REPORT_Z_AND_X.Code, "5A 09");
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.REPORT_Z_AND_X.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.REPORT_Z_AND_X.Timeout);
         }
 
         /// <inheritdoc />
         public async Task<DeviceResponse> ReportXAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.REPORT_Z_AND_X.Code, "58 09");
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.REPORT_Z_AND_X.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.REPORT_Z_AND_X.Timeout);
         }
 
         /// <summary>
@@ -209,14 +209,14 @@ namespace MineLia.Services.SerialCommunication
                 // The "30 09" data selects the variant of the additional-information command whose
                 // reply is read as ten payment totals.
                 var additionalCommand = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.ADDITIONAL_DAILY_INFORMATION.Code, "30 09");
-                var payTypes = (await ExecuteAndParseResponseAsync(sequence, additionalCommand, (int)DatecsCommands.ADDITIONAL_DAILY_INFORMATION.Timeout)).ResponseData;
+                var paymentTotals = (await ExecuteAndParseResponseAsync(sequence, additionalCommand, DatecsCommands.ADDITIONAL_DAILY_INFORMATION.Timeout)).ResponseData;
 
                 // Exactly ten keys, payment_method1..payment_method10, are always written. Missing
                 // trailing fields are passed as null to Normalize, so short replies still produce
                 // all ten entries.
                 for (var i = 1; i <= 10; i++)
                 {
-                    var value = i - 1 < payTypes.Length ? payTypes[i - 1] : null;
+                    var value = i - 1 < paymentTotals.Length ? paymentTotals[i - 1] : null;
                     summary.Payments[$"payment_method{i}"] = ReportAmount.Normalize(value);
                 }
             }
@@ -227,7 +227,7 @@ namespace MineLia.Services.SerialCommunication
 
             // report X/Z: VAT classes A-H with the daily turnover
             var xzCommand = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.REPORT_Z_AND_X.Code, zeroing ? "5A 09" : "58 09");
-            var xzResponse = await ExecuteAndParseResponseAsync(sequence, xzCommand, (int)DatecsCommands.REPORT_Z_AND_X.Timeout);
+            var xzResponse = await ExecuteAndParseResponseAsync(sequence, xzCommand, DatecsCommands.REPORT_Z_AND_X.Timeout);
 
             var xzData = xzResponse.ResponseData;
 
@@ -261,7 +261,7 @@ namespace MineLia.Services.SerialCommunication
         public async Task<VatRatesSummary> GetVatRatesAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.READ_VAT_RATES.Code, null);
-            var data = (await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.READ_VAT_RATES.Timeout)).ResponseData;
+            var data = (await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.READ_VAT_RATES.Timeout)).ResponseData;
 
             var summary = new VatRatesSummary();
 
@@ -309,7 +309,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateProgramVatRatesData(programming);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PROGRAM_VAT_RATES.Code, data);
-            var response = await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PROGRAM_VAT_RATES.Timeout);
+            var response = await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PROGRAM_VAT_RATES.Timeout);
 
             // Confirmed is set unconditionally. Reaching this line already means the device
             // returned code 0, because any other code throws in ExecuteAndParseResponseAsync.
@@ -331,7 +331,7 @@ namespace MineLia.Services.SerialCommunication
         public async Task<DeviceResponse> StatusOfTheFiscalTransactionAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.STATUS_OF_THE_FISCAL_TRANSACTION.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.STATUS_OF_THE_FISCAL_TRANSACTION.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.STATUS_OF_THE_FISCAL_TRANSACTION.Timeout);
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace MineLia.Services.SerialCommunication
         public async Task<DeviceResponse> CopyOfLastFiscalReceiptAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.COPY_OF_LAST_FISCAL_RECEIPT.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.COPY_OF_LAST_FISCAL_RECEIPT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.COPY_OF_LAST_FISCAL_RECEIPT.Timeout);
         }
 
         /// <summary>
@@ -350,7 +350,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateSeparatingLineData(type);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PRINT_SEPARATING_LINE.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.PRINT_SEPARATING_LINE.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.PRINT_SEPARATING_LINE.Timeout);
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace MineLia.Services.SerialCommunication
         public async Task<DeviceResponse> ClearDisplayAsync(DeviceSequence sequence)
         {
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.CLEAR_DISPLAY.Code, null);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.CLEAR_DISPLAY.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.CLEAR_DISPLAY.Timeout);
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateDisplayTextData(text);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.DISPLAY_UPPER.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.DISPLAY_UPPER.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.DISPLAY_UPPER.Timeout);
         }
 
         /// <summary>
@@ -379,14 +379,14 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateDisplayTextData(text);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.DISPLAY_LOWER.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.DISPLAY_LOWER.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.DISPLAY_LOWER.Timeout);
         }
         /// <inheritdoc />
         public async Task<DeviceResponse> CashInOutAsync(DeviceSequence sequence, CashInOut cashInOut)
         {
             var data = DatecsCommandDataGenerator.GenerateCashInOutData(cashInOut);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.CASH_IN_OUT.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.CASH_IN_OUT.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.CASH_IN_OUT.Timeout);
         }
 
         /// <inheritdoc />
@@ -395,7 +395,7 @@ namespace MineLia.Services.SerialCommunication
             // The data is passed as hex bytes followed by a TAB, which is the field layout
             // GenerateCommand receives here.
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.OPEN_DRAWER.Code, "30 09");
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.OPEN_DRAWER.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.OPEN_DRAWER.Timeout);
         }
 
         /// <inheritdoc />
@@ -403,7 +403,7 @@ namespace MineLia.Services.SerialCommunication
         {
             var data = DatecsCommandDataGenerator.GenerateZReportStructuredInformationData(number);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.ASK_FOR_Z_REPORT_STRUCUTED_INFORMATION.Code, data);
-            return await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.ASK_FOR_Z_REPORT_STRUCUTED_INFORMATION.Timeout);
+            return await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.ASK_FOR_Z_REPORT_STRUCUTED_INFORMATION.Timeout);
         }
 
         /// <inheritdoc />
@@ -413,7 +413,7 @@ namespace MineLia.Services.SerialCommunication
             // any caller's sequence.
             var sequence = new DeviceSequence(32);
             var command = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.DEVICE_INFO.Code, "31 09");
-            DeviceResponse response = await ExecuteAndParseResponseAsync(sequence, command, (int)DatecsCommands.DEVICE_INFO.Timeout);
+            DeviceResponse response = await ExecuteAndParseResponseAsync(sequence, command, DatecsCommands.DEVICE_INFO.Timeout);
             // This assumes the serial number is the first data field. A reply with no data fields
             // after the error code throws IndexOutOfRangeException.
             return response.ResponseData[0];

@@ -228,7 +228,7 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
   {
     // The PLU is zero-padded to five digits, so 42 becomes "00042", followed by a ';' separator
     // byte and one more byte.
-    string data = TremolCommandGenerator.GenerateCommand(
+    string command = TremolCommandGenerator.GenerateCommand(
       sequence,
       TremolCommands.READ_ARTICLE.Code,
       HexConverter.ConvertTextToHex(
@@ -236,7 +236,7 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
         + " 3B 22"
     );
 
-    var response = await ExecuteAndParseResponseAsync(sequence, data, TremolCommands.READ_ARTICLE.Timeout);
+    var response = await ExecuteAndParseResponseAsync(sequence, command, TremolCommands.READ_ARTICLE.Timeout);
 
     // Fields 0 to 5 are required. The department field 6 is optional and handled below.
     if (response.ResponseData.Length < 6)
@@ -438,14 +438,14 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
     }
     catch { }
 
-    string zCommand = HexConverter.ConvertTextToHex(zeroing ? "Z" : "X");
+    string reportTypeData = HexConverter.ConvertTextToHex(zeroing ? "Z" : "X");
 
-    string command2 = TremolCommandGenerator.GenerateCommand(
+    string reportCommand = TremolCommandGenerator.GenerateCommand(
       sequence,
       TremolCommands.REPORT_Z_AND_X.Code,
-      zCommand
+      reportTypeData
     );
-    await ExecuteAndParseResponseAsync(sequence, command2, TremolCommands.REPORT_Z_AND_X.Timeout);
+    await ExecuteAndParseResponseAsync(sequence, reportCommand, TremolCommands.REPORT_Z_AND_X.Timeout);
 
     // A Z report creates a new report, so the number read earlier is incremented: 57 becomes "58".
     // An X report keeps "57".
@@ -611,9 +611,8 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
     if (parsedResponse.ResponseCode == 0)
       return parsedResponse;
 
-    int restoredErrorCode = parsedResponse.ResponseCode;
     throw new DeviceException(
-        $"{TremolErrorCodes.GetMessage(parsedResponse.ResponseCode)} ({restoredErrorCode})",
+        $"{TremolErrorCodes.GetMessage(parsedResponse.ResponseCode)} ({parsedResponse.ResponseCode})",
         parsedResponse.ResponseCode
     );
   }
@@ -647,9 +646,7 @@ public class TremolCommunicationService(ConnectionProvider connectionProvider) :
         if (bytes.Length < 7)
           return null;
 
-        int errorByte0 = bytes[2];
-        int errorByte1 = bytes[3];
-        int errorCode = TremolErrorCodes.BuildErrorCode((byte)errorByte0, (byte)errorByte1);
+        int errorCode = TremolErrorCodes.BuildErrorCode(bytes[2], bytes[3]);
 
         return new DeviceResponse
         {

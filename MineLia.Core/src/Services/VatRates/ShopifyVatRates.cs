@@ -102,9 +102,8 @@ public static class ShopifyVatRates
         var map = BuildRateMap(rates);
         var found = OrderRates(order);
         // Rates are looked up unrounded; a value like 19.004 would not match the 19.00 key.
-        var missing = found.Where(rate => !map.ContainsKey(rate)).ToList();
-        unmatched = missing;
-        return missing.Count == 0;
+        unmatched = found.Where(rate => !map.ContainsKey(rate)).ToList();
+        return unmatched.Count == 0;
     }
 
     /// <summary>

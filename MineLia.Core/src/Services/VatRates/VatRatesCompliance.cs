@@ -78,7 +78,7 @@ public static class VatRatesCompliance
         var index = (int)taxCode;
         // Maps 1..8 to A..H, e.g. code 3 gives "C"; values outside that range give an empty
         // string.
-        return index is < 1 or > 8 ? string.Empty : ((char)('A' + (int)taxCode - 1)).ToString();
+        return index is < 1 or > 8 ? string.Empty : ((char)('A' + index - 1)).ToString();
     }
 
     /// <summary>

@@ -168,20 +168,20 @@ public sealed partial class VatRatesService : ObservableObject
         }
 
         string? serial;
-        MineLia.Models.Reports.VatRatesSummary? cur;
+        MineLia.Models.Reports.VatRatesSummary? currentSummary;
         // The serial and summary are copied together under the lock so they stay a matching pair.
         // The awaited re-evaluation then runs on that copy without holding the lock.
         lock (_currentLock)
         {
             serial = _currentSerial;
-            cur = _current;
+            currentSummary = _current;
         }
 
         // With nothing cached, only the declared set changes. Compliance is evaluated at the next
         // device read.
-        if (cur is not null && serial is not null)
+        if (currentSummary is not null && serial is not null)
         {
-            await SetComplianceStateAsync(cur, serial);
+            await SetComplianceStateAsync(currentSummary, serial);
         }
 
         // Raised after the compliance re-evaluation has been posted, not necessarily after it has
