@@ -1,5 +1,5 @@
 // Stand-in for the Shopify gateway service: the device-link hub the device agent
-// (C/ShopifyGateway/ShopifyGatewayService.cs) connects to, with the methods it invokes.
+// (MineLia.Core/src/ShopifyGateway/ShopifyGatewayService.cs) connects to, with the methods it invokes.
 
 using Microsoft.AspNetCore.SignalR;
 

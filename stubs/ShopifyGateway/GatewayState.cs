@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.SignalR;
 
 namespace ShopifyGateway;
 
-// Wire shapes, as the device agent declares them (C/ShopifyGateway/ShopifyGatewayConfig.2.cs).
+// Wire shapes, as the device agent declares them (MineLia.Core/src/ShopifyGateway/ShopifyGatewayHubContracts.cs).
 public sealed record DeviceRegistrationRequest(
     string SerialNumber, Guid? Id, string? Secret, string? OperatorId, string? OperatorPassword);
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MineLia.Tests;
 
-/// <summary>Job 23: the gateway link of the connected register, behind the commerce gate.</summary>
+/// <summary>The gateway link of the connected register, behind the commerce gate.</summary>
 public class ShopifyGatewayTests
 {
     private static async Task<ShopifyGatewayService> OnlineAsync(ShopifyRig rig)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MineLia.Tests;
 
-/// <summary>Job 22: fetch and print a Shopify order, behind the commerce gate.</summary>
+/// <summary>Fetch and print a Shopify order, behind the commerce gate.</summary>
 public class ShopifyOrderTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MineLia.Tests;
 
-/// <summary>Job 13 (compliance part): the register's VAT table read, judged against the declared rates.</summary>
+/// <summary>The register's VAT table read, judged against the declared rates.</summary>
 public class VatRatesComplianceTests
 {
     [Fact]

@@ -156,7 +156,7 @@ public static class ConstantUITextKeys
     public const string SECURE_SERVER_ADDRESS = "SECURE_SERVER_ADDRESS";
     public const string LOCAL_SERVER_ADDRESS = "LOCAL_SERVER_ADDRESS";
 
-    // FDL-094 — Windows file-based printing configuration.
+    // Windows file-based printing configuration.
     public const string WINDOWS_FILE_PRINTING_TITLE = "WINDOWS_FILE_PRINTING_TITLE";
     /// <summary>
     /// This key and WINDOWS_FILE_PRINTING_TITLE belong with WINDOWS_FILE_PRINTING above, but they
@@ -170,7 +170,7 @@ public static class ConstantUITextKeys
     public const string SAVE_PATH = "SAVE_PATH";
     public const string NOT_SUPPORTED = "NOT_SUPPORTED";
 
-    // FDL-133 — Status hub + shell.
+    // Status hub + shell.
     public const string APP_NAME = "APP_NAME";
     public const string SHELL_STATUS = "SHELL_STATUS";
     public const string SHELL_DEVICES = "SHELL_DEVICES";
@@ -316,7 +316,7 @@ public static class ConstantUITextKeys
     public const string PAYLOAD_HEX = "PAYLOAD_HEX";
     public const string SELECT_LOG_ENTRY_HINT = "SELECT_LOG_ENTRY_HINT";
     public const string LOG_RETENTION_NOTE = "LOG_RETENTION_NOTE";
-    // FDL-135 — Splash / loading screen.
+    // Splash / loading screen.
     public const string LOADING_STARTING = "LOADING_STARTING";
     /// <summary>
     /// One key exists for each step shown on the startup screen. Adding a startup step needs a
@@ -327,7 +327,7 @@ public static class ConstantUITextKeys
     public const string LOADING_STEP_LOCAL_SERVER = "LOADING_STEP_LOCAL_SERVER";
     public const string LOADING_STEP_CLOUD_SYNC = "LOADING_STEP_CLOUD_SYNC";
     public const string LOADING_STEP_DEVICE_TRANSPORT = "LOADING_STEP_DEVICE_TRANSPORT";
-    // FDL-137 — Shopify Gateway step on the splash.
+    // Shopify Gateway step on the splash.
     public const string LOADING_STEP_SHOPIFY_GATEWAY = "LOADING_STEP_SHOPIFY_GATEWAY";
     public const string LOADING_OPEN_ANYWAY = "LOADING_OPEN_ANYWAY";
     public const string LOADING_SERVERS_FAILED = "LOADING_SERVERS_FAILED";
@@ -346,7 +346,7 @@ public static class ConstantUITextKeys
     public const string SHELL_CLOUD = "SHELL_CLOUD";
     public const string SHELL_LICENSE = "SHELL_LICENSE";
 
-    // FDL-136 — Cloud Sync tab.
+    // Cloud Sync tab.
     public const string CLOUD_CONNECT_HEADLINE = "CLOUD_CONNECT_HEADLINE";
     public const string CLOUD_CONNECT_CAPTION = "CLOUD_CONNECT_CAPTION";
     public const string CLOUD_PHASE_CHECKING = "CLOUD_PHASE_CHECKING";
@@ -356,7 +356,7 @@ public static class ConstantUITextKeys
     public const string CLOUD_FIRST_TIME_TITLE = "CLOUD_FIRST_TIME_TITLE";
     public const string CLOUD_FIRST_TIME_DESC = "CLOUD_FIRST_TIME_DESC";
 
-    // FDL-138 — Pairing handover UX.
+    // Pairing handover UX.
     public const string CLOUD_PREVIEW_TITLE = "CLOUD_PREVIEW_TITLE";
     public const string CLOUD_PREVIEW_EXPIRES = "CLOUD_PREVIEW_EXPIRES";
     public const string CLOUD_PREVIEW_CONFIRM = "CLOUD_PREVIEW_CONFIRM";
@@ -382,11 +382,11 @@ public static class ConstantUITextKeys
     public const string CLOUD_REVOKED_UNPAIRED = "CLOUD_REVOKED_UNPAIRED";
     public const string CLOUD_REVOKED_SESSION = "CLOUD_REVOKED_SESSION";
 
-    // FDL-139 — shared copy-to-clipboard hint and confirmation toast.
+    // Shared copy-to-clipboard hint and confirmation toast.
     public const string CLICK_TO_COPY = "CLICK_TO_COPY";
     public const string COPIED_TO_CLIPBOARD = "COPIED_TO_CLIPBOARD";
 
-    // FDL-142 — Shopify Connection tab.
+    // Shopify Connection tab.
     public const string TAB_SHOPIFY = "TAB_SHOPIFY";
     public const string TAB_SHOPIFY_CONNECTION = "TAB_SHOPIFY_CONNECTION";
     public const string TAB_SHOPIFY_PENDING = "TAB_SHOPIFY_PENDING";
@@ -394,7 +394,7 @@ public static class ConstantUITextKeys
     public const string SHOPIFY_BLOCKED_HINT = "SHOPIFY_BLOCKED_HINT";
     public const string SHOPIFY_BLOCKED_EMPTY = "SHOPIFY_BLOCKED_EMPTY";
 
-    // FDL-143 — Shopify Devices tab.
+    // Shopify Devices tab.
     public const string TAB_SHOPIFY_DEVICES = "TAB_SHOPIFY_DEVICES";
     public const string SHOPIFY_DEVICES_ACTIVE = "SHOPIFY_DEVICES_ACTIVE";
     public const string SHOPIFY_DEVICES_HINT = "SHOPIFY_DEVICES_HINT";
@@ -406,7 +406,7 @@ public static class ConstantUITextKeys
     public const string SHOPIFY_BLOCK_CONFIRM_TITLE = "SHOPIFY_BLOCK_CONFIRM_TITLE";
     public const string SHOPIFY_BLOCK_CONFIRM_BODY = "SHOPIFY_BLOCK_CONFIRM_BODY";
 
-    // FDL-144 — In-app pairing approval queue.
+    // In-app pairing approval queue.
     public const string SHOPIFY_PENDING_SECTION = "SHOPIFY_PENDING_SECTION";
     public const string SHOPIFY_PENDING_HINT = "SHOPIFY_PENDING_HINT";
     public const string SHOPIFY_PENDING_EMPTY = "SHOPIFY_PENDING_EMPTY";
@@ -419,13 +419,13 @@ public static class ConstantUITextKeys
     public const string SHOPIFY_PENDING_TOAST_ONE = "SHOPIFY_PENDING_TOAST_ONE";
     public const string SHOPIFY_PENDING_TOAST_MANY = "SHOPIFY_PENDING_TOAST_MANY";
 
-    // FDL-146 — Shopify Gateway readiness.
+    // Shopify Gateway readiness.
     public const string PILL_SHOPIFY_GATEWAY = "PILL_SHOPIFY_GATEWAY";
     public const string PILL_DETAIL_NOT_CONFIGURED = "PILL_DETAIL_NOT_CONFIGURED";
     public const string SHOPIFY_GATEWAY_SECTION = "SHOPIFY_GATEWAY_SECTION";
     public const string SHOPIFY_GATEWAY_DESCRIPTION = "SHOPIFY_GATEWAY_DESCRIPTION";
 
-    // FDL-147 — Shopify tab store connection, device code and reset.
+    // Shopify tab store connection, device code and reset.
     public const string SHOPIFY_CONNECT_STORE = "SHOPIFY_CONNECT_STORE";
     public const string SHOPIFY_CONNECTING = "SHOPIFY_CONNECTING";
     public const string SHOPIFY_STORE_SUBDOMAIN_LABEL = "SHOPIFY_STORE_SUBDOMAIN_LABEL";
@@ -456,7 +456,7 @@ public static class ConstantUITextKeys
     public const string SHOPIFY_STATUS_OFFLINE = "SHOPIFY_STATUS_OFFLINE";
     public const string SHOPIFY_STATUS_NOT_CONFIGURED = "SHOPIFY_STATUS_NOT_CONFIGURED";
 
-    // FDL-148 — Shopify operator credentials and pairing-approval copy.
+    // Shopify operator credentials and pairing-approval copy.
     public const string SHOPIFY_NOT_CONNECTED = "SHOPIFY_NOT_CONNECTED";
     public const string SHOPIFY_OPERATOR_SECTION = "SHOPIFY_OPERATOR_SECTION";
     public const string SHOPIFY_OPERATOR_HINT = "SHOPIFY_OPERATOR_HINT";

@@ -370,7 +370,7 @@ namespace MineLia.System.Constants.i18n.en
             { "SHELL_CLOUD", "Cloud" },
             { "SHELL_LICENSE", "License activation" },
 
-            // Cloud bridge — handover (VE003)
+            // Cloud bridge — handover
             { "CLOUD_CONNECT_HEADLINE", "Cloud bridge" },
             { "CLOUD_CONNECT_CAPTION", "Connect this register to MineLia Cloud. Exactly one device is the bridge for a register." },
             { "CLOUD_PHASE_CHECKING", "Checking cloud status…" },
@@ -408,7 +408,7 @@ namespace MineLia.System.Constants.i18n.en
             { "CLICK_TO_COPY", "Click to copy" },
             { "COPIED_TO_CLIPBOARD", "Copied to clipboard" },
 
-            // Shopify gateway (VE005)
+            // Shopify gateway
             { "TAB_SHOPIFY", "Shopify" },
             { "TAB_SHOPIFY_CONNECTION", "Manage" },
             { "TAB_SHOPIFY_PENDING", "Confirmations" },
