@@ -51,8 +51,8 @@ public sealed class MacKeychainSecureStorageBackend : ISecureStorageBackend
         var (exit, _, _) = Run("delete-generic-password", "-s", Service, "-a", key);
         // Both stores are always cleared, whichever one held the value, so a key never lingers in
         // the file fallback after removal.
-        var mem = _fallback.Remove(key);
-        return exit == 0 || mem;
+        var removedFile = _fallback.Remove(key);
+        return exit == 0 || removedFile;
     }
 
     /// <summary>

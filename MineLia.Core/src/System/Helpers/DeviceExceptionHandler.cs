@@ -36,14 +36,12 @@ namespace MineLia.System.Helpers
         {
             // Only the fiscal/non-fiscal choice is forwarded; the cancel decision itself is the
             // caller's.
-            var shouldCancel = shouldCancelFiscalReceipt;
-
             // If we should cancel, do it now (before throwing HttpException)
-            if (shouldCancel)
+            if (shouldCancelFiscalReceipt)
             {
                 // When cancelling, this call always throws its own HttpException, so the plain
                 // BadRequest below is reached only when no cancel was requested.
-                await TryCancelFiscalReceiptAsync(ex.Message, deviceCommandService, isFiscalReceipt);
+                await CancelReceiptAndThrowAsync(ex.Message, deviceCommandService, isFiscalReceipt);
             }
 
             // Always throw HttpException with detailed error info (fast, no hanging)
@@ -76,7 +74,7 @@ namespace MineLia.System.Helpers
             }
         }
 
-        private static async Task TryCancelFiscalReceiptAsync(
+        private static async Task CancelReceiptAndThrowAsync(
             string message,
             DeviceCommandService deviceCommandService,
             bool isFiscalReceipt)

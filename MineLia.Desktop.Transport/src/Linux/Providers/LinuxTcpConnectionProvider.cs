@@ -108,7 +108,7 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
                     if (!_socketService.IsConnected || _socketService.ConnectedDevice == null)
                         continue;
 
-                    if (_socketService is LinuxNetworkSocketService nss && !nss.IsConnectionHealthy())
+                    if (_socketService is LinuxNetworkSocketService linuxSocketService && !linuxSocketService.IsConnectionHealthy())
                     {
                         _isDisconnectingFromMonitor = true;
                         await DisconnectAsync();
@@ -218,11 +218,11 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
     /// </summary>
     public override async Task<bool> TestDeviceConnectionAsync()
     {
-        var order = _manualCashRegisterType is {} t
+        var communicationServices = _manualCashRegisterType is {} t
             ? CommunicationServices.GetByType(this, t)
             : CommunicationServices.GetAll(this);
 
-        foreach (var communicationService in order)
+        foreach (var communicationService in communicationServices)
         {
             var (connected, recovered) = await TryConnectWithCommunicationServiceAsync(
                 communicationService,
@@ -292,9 +292,9 @@ public class LinuxTcpConnectionProvider : ConnectionProvider, INetworkConnection
     /// </summary>
     private async Task<bool> ConnectAutomaticAsync(string ipAddress)
     {
-        foreach (var (type, portTry) in AutoLanCandidates)
+        foreach (var (type, port) in AutoLanCandidates)
         {
-            var device = new LinuxNetworkDevice(ipAddress, portTry);
+            var device = new LinuxNetworkDevice(ipAddress, port);
             SelectDevice(device);
             try
             {

@@ -402,7 +402,7 @@ public class LinuxBluetoothService : IBluetoothService
                     continue;
                 }
 
-                var hexStrings = new List<byte[]>();
+                var messages = new List<byte[]>();
                 var currentMessageBytes = new List<byte>();
 
                 for (int i = 0; i < n; i++)
@@ -416,7 +416,7 @@ public class LinuxBluetoothService : IBluetoothService
                     {
                         if (currentMessageBytes.Count > 0)
                         {
-                            hexStrings.Add(currentMessageBytes.ToArray());
+                            messages.Add(currentMessageBytes.ToArray());
                             currentMessageBytes.Clear();
                         }
                     }
@@ -428,17 +428,17 @@ public class LinuxBluetoothService : IBluetoothService
 
                 if (currentMessageBytes.Count > 0)
                 {
-                    hexStrings.Add(currentMessageBytes.ToArray());
+                    messages.Add(currentMessageBytes.ToArray());
                 }
 
-                foreach (var hexString in hexStrings)
+                foreach (var messageBytes in messages)
                 {
-                    if (hexString.Length == 0)
+                    if (messageBytes.Length == 0)
                         continue;
 
                     // Produces uppercase, space-separated pairs, e.g. { 0x1B, 0x40 } becomes "1B
                     // 40".
-                    var hexMessage = BitConverter.ToString(hexString).Replace("-", " ");
+                    var hexMessage = BitConverter.ToString(messageBytes).Replace("-", " ");
                     _logProvider.AddReceivedLog(hexMessage, ConnectedDevice?.Name ?? "Unknown Device");
 
                     _logger.LogDebug("BT received: {Hex}", hexMessage);

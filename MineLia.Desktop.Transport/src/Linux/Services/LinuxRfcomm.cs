@@ -183,23 +183,23 @@ internal static class LinuxRfcomm
         // than a timeout — re-swept after the main loop below. Timeouts are not retried.
         var retryable = new List<int>();
         Exception? lastError = null;
-        foreach (int fd in channels)
+        foreach (int candidateChannel in channels)
         {
-            (RfcommStream? stream, int errno) = TryOpenChannel(bdAddr, fd, connectTimeoutMs, readTimeoutMs, logger);
+            (RfcommStream? stream, int errno) = TryOpenChannel(bdAddr, candidateChannel, connectTimeoutMs, readTimeoutMs, logger);
             if (stream is not null)
             {
-                logger?.LogInformation("RFCOMM connected to {Addr} on channel {Channel}", bdAddr, fd);
+                logger?.LogInformation("RFCOMM connected to {Addr} on channel {Channel}", bdAddr, candidateChannel);
                 return stream;
             }
 
             // Timeouts (ETIMEDOUT) and local failures (-1) are never retried.
             if (errno is ECONNRESET or ECONNREFUSED)
             {
-                retryable.Add(fd);
+                retryable.Add(candidateChannel);
             }
             // Each failure overwrites lastError, so the thrown exception names the last channel
             // tried.
-            lastError = new IOException($"RFCOMM connect to {bdAddr} channel {fd} failed (errno {errno}).");
+            lastError = new IOException($"RFCOMM connect to {bdAddr} channel {candidateChannel} failed (errno {errno}).");
         }
 
         // Re-sweep only the transient-failure channels after a short settle, up to
@@ -213,15 +213,15 @@ internal static class LinuxRfcomm
             // The "/2" in the message matches retryAttempts and must change with it.
             logger?.LogInformation("RFCOMM retrying reset/refused channel(s) {Channels} for {Addr} (attempt {Attempt}/2)",
                 string.Join(",", retryable), bdAddr, attempt);
-            foreach (int fd in retryable)
+            foreach (int candidateChannel in retryable)
             {
-                (RfcommStream? stream, int errno) = TryOpenChannel(bdAddr, fd, connectTimeoutMs, readTimeoutMs, logger);
+                (RfcommStream? stream, int errno) = TryOpenChannel(bdAddr, candidateChannel, connectTimeoutMs, readTimeoutMs, logger);
                 if (stream is not null)
                 {
-                    logger?.LogInformation("RFCOMM connected to {Addr} on channel {Channel} (retry {Attempt})", bdAddr, fd, attempt);
+                    logger?.LogInformation("RFCOMM connected to {Addr} on channel {Channel} (retry {Attempt})", bdAddr, candidateChannel, attempt);
                     return stream;
                 }
-                lastError = new IOException($"RFCOMM connect to {bdAddr} channel {fd} failed (errno {errno}).");
+                lastError = new IOException($"RFCOMM connect to {bdAddr} channel {candidateChannel} failed (errno {errno}).");
             }
         }
 

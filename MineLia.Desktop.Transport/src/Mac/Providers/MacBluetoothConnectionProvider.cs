@@ -331,11 +331,11 @@ public class MacBluetoothConnectionProvider : ConnectionProvider, IBluetoothConn
         var devices = new List<IBluetoothDevice>();
         try
         {
-            // Asks for at most 32 paired devices; entries with a blank path are dropped.
-            foreach (var (path, name) in MineLiaBt.ListPairedDevices(32))
+            // Asks for at most 32 paired devices; entries with a blank address are dropped.
+            foreach (var (address, name) in MineLiaBt.ListPairedDevices(32))
             {
-                if (!string.IsNullOrWhiteSpace(path))
-                    devices.Add(new MacBluetoothDevice(path, name));
+                if (!string.IsNullOrWhiteSpace(address))
+                    devices.Add(new MacBluetoothDevice(address, name));
             }
         }
         catch (Exception ex)

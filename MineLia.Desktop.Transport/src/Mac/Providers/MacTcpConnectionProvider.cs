@@ -57,8 +57,8 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
     /// </summary>
     private static readonly (CashRegisterType Type, int Port)[] AutoLanCandidates =
     {
-        (CashRegisterType.Datecs, 3999),
-        (CashRegisterType.Tremol, 4444),
+        (CashRegisterType.Datecs, DatecsLanPort),
+        (CashRegisterType.Tremol, TremolLanPort),
     };
 
     public event EventHandler<string>? DataReceived;
@@ -334,16 +334,16 @@ public class MacTcpConnectionProvider : ConnectionProvider, INetworkConnectionPr
         {
             // If only the type is given, the port comes from the type. Example: TREMOL gives 4444,
             // and any other type gives 3999.
-            var d = new MacNetworkDevice(ipAddress, port ?? DefaultPortForType(manualCashRegisterType));
-            SelectDevice(d);
-            return ConnectInternalAsync(d, manualCashRegisterType, persistDevice: true);
+            var device = new MacNetworkDevice(ipAddress, port ?? DefaultPortForType(manualCashRegisterType));
+            SelectDevice(device);
+            return ConnectInternalAsync(device, manualCashRegisterType, persistDevice: true);
         }
 
         if (port.HasValue)
         {
-            var d = new MacNetworkDevice(ipAddress, port.Value);
-            SelectDevice(d);
-            return ConnectInternalAsync(d, null, persistDevice: true);
+            var device = new MacNetworkDevice(ipAddress, port.Value);
+            SelectDevice(device);
+            return ConnectInternalAsync(device, null, persistDevice: true);
         }
 
         // This branch returns the first candidate that answers, or false once all of them have

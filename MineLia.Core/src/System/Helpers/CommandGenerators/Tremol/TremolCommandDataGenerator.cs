@@ -102,10 +102,10 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
         public static string GenerateSubtotalData(Subtotal subtotal)
         {
             // A null flag counts as true: only an explicit false sends '0'.
-            string p = (subtotal.Print == false) ? "30" : "31";
-            string d = (subtotal.Display == false) ? "30" : "31";
+            string printFlag = (subtotal.Print == false) ? "30" : "31";
+            string displayFlag = (subtotal.Display == false) ? "30" : "31";
             string data = "";
-            data += p + " 3B " + d;
+            data += printFlag + " 3B " + displayFlag;
             // discount/surcharge if type and value are provided
             if (subtotal.DiscountType.HasValue && subtotal.DiscountValue.HasValue)
             {
@@ -226,8 +226,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
             // gives "; 0007".
             string data = " 3B ";
             
-            string endNzReceiptNumHex = number.ToString("D4");
-            data += HexConverter.ConvertTextToHex(endNzReceiptNumHex);
+            data += HexConverter.ConvertTextToHex(number.ToString("D4"));
             
             return data;
         }
@@ -238,8 +237,6 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
         /// </summary>
         public static string GenerateSeparatingLineData(string type)
         {
-            string data = "";
-            
             // Generate the text for the separator line (33 characters)
             string separatorText = type switch
             {
@@ -251,9 +248,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Tremol
             };
             
             // For Tremol 0x7E, we send the text of the line itself
-            data = HexConverter.ConvertTextToHex(separatorText);
-            
-            return data;
+            return HexConverter.ConvertTextToHex(separatorText);
         }
 
         /// <summary>
