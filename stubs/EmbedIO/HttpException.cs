@@ -68,7 +68,7 @@ internal static class ExceptionResponder
         try
         {
             if (handler is null)
-                await context.SendDataAsync(new { StatusCode = 500, exception.Message });
+                await context.SendDataAsync(new { StatusCode = (int)HttpStatusCode.InternalServerError, exception.Message });
             else
                 await handler(context, exception);
         }

@@ -8,8 +8,7 @@ public abstract class WebModuleBase
 {
     protected WebModuleBase(string baseRoute)
     {
-        var route = "/" + baseRoute.Trim('/');
-        BaseRoute = route;
+        BaseRoute = "/" + baseRoute.Trim('/');
     }
 
     public string BaseRoute { get; }

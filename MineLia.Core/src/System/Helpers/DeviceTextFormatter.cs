@@ -36,8 +36,7 @@ namespace MineLia.System.Helpers
                 }
             }
             // Înlocuire finală
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
     }
 }

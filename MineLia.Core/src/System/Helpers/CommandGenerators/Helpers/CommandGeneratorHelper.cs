@@ -59,8 +59,7 @@ namespace MineLia.System.Helpers.CommandGenerators.Helpers
             // Length in bytes: data bytes plus a fixed 42
             var dataByteCount = data.Replace(" ", "").Length / 2;
             // E.g. 6 data bytes give 48 = 0x0030, sent as "30 30 33 30".
-            var calculatedLength = dataByteCount + 42;
-            return calculatedLength;
+            return dataByteCount + 42;
         }
         
         public static string FormatDatecsLengthHex(int lengthDecimal)
