@@ -17,7 +17,7 @@ namespace MineLia.Tests;
 
 /// <summary>
 /// One register stand-in, the bridge's composition (MineLiaHost.Build, not started) with its LAN
-/// provider connected to it, and the first commit's device controllers served on a free loopback
+/// provider connected to it, and the product's device controllers served on a free loopback
 /// port without the licensing module.
 /// </summary>
 internal sealed class DeviceRig : IAsyncDisposable

@@ -6,7 +6,7 @@ using EmbedIO.WebApi;
 namespace MineLia.Tests;
 
 /// <summary>
-/// The first commit's controllers served through the EmbedIO stand-in on a free loopback port,
+/// The product's controllers served through the EmbedIO stand-in on a free loopback port,
 /// with the HTTP-exception reply EmbedIoServerBuilder installs (private there) and without the
 /// licensing module: the gate stays closed in the product, this calls the code behind it.
 /// </summary>
