@@ -44,8 +44,8 @@ sealed class Datecs : Protocol
             case 0x6B:
                 if (F(0) != "R") throw new DeviceError(Err.Syntax);
                 var item = r.FindItem(Int(F(1)));
-                // [1] VAT group, [2] department, [5] price, [13] name are read by the host; no field may be empty.
-                d = [F(1).Trim(), N(item.Group + 1), N(item.Department), "1", "0", M(item.Price), "0", "0.000", "0", "0", "0", "0", "0", item.Name, "buc"];
+                // [1] VAT group, [2] department, [5] price, [13] name are read by the host; the barcodes [9..12] are unset.
+                d = [F(1).Trim(), N(item.Group + 1), N(item.Department), "1", "0", M(item.Price), "0", "0.000", "0", "", "", "", "", item.Name, "buc"];
                 break;
             case 0x33: d = [M(r.Subtotal(F(2).Length > 0 ? Int(F(2)) : 0, F(3).Length > 0 ? Dec(F(3)) : 0))]; break;
             case 0x35:
@@ -67,7 +67,7 @@ sealed class Datecs : Protocol
             case 0x6D: r.Copy(); break;
             case 0x7E: d = r.FindZ(Int(F(1))).Fields(); break;
             case 0x32:
-                // The host reads [9] as a date: it is always sent, as an empty field would be dropped.
+                // The host reads [9] as a date.
                 d = [N(r.LastZ), .. r.Vat.Select(v => v is { } rate ? M(rate) : "100.00"), Date(r.VatDate)];
                 break;
             case 0x53:

@@ -1,6 +1,11 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using MineLia.Cloud.Services;
 using MineLia.States.Devices;
+using MineLia.System.Configuration;
 using MineLia.System.Exceptions;
 using Xunit;
 
@@ -69,5 +74,32 @@ public class CloudPairingTests
         await rig.State.RevokeAsync(rig.Serial);
         await Assert.ThrowsAsync<HandoverFallbackToPairingException>(() => rig.Coordinator.RequestHandoverAsync(rig.Serial, "New till", null));
         Assert.Equal(CloudPhase.NeedsPairingCode, rig.Coordinator.Phase);
+    }
+
+    [Fact]
+    public async Task Status_load_keeps_the_pairing_state_when_the_cloud_answers_a_page_or_times_out()
+    {
+        // A server in front of the cloud: the first request gets an HTML page, the second no answer.
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = Task.Run(async () =>
+        {
+            using (var page = await listener.AcceptTcpClientAsync())
+            {
+                await page.GetStream().ReadAsync(new byte[4096]);
+                await page.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 13\r\nConnection: close\r\n\r\n<html></html>"));
+            }
+            using var silent = await listener.AcceptTcpClientAsync();
+            await Task.Delay(3000);
+        });
+        var api = new CloudPairingApiService(new HttpClient { Timeout = TimeSpan.FromMilliseconds(500) },
+            Options.Create(new CloudOptions { BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}" }));
+        var pairing = new CloudPairingService(api, new CloudTokenStore(), NullLogger<CloudPairingService>.Instance);
+
+        await pairing.LoadDevicePairedStatusAsync("DT000001");
+        await pairing.LoadDevicePairedStatusAsync("DT000001");
+
+        Assert.False(pairing.IsDevicePaired || pairing.IsDeviceHidden);
+        await server;
     }
 }

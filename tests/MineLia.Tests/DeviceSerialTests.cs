@@ -47,8 +47,13 @@ public class DeviceSerialTests
         {
             var buffer = new byte[1024];
             int n;
+            // Each reply reaches the line in pieces 20 ms apart, so the host's reads split it.
             while ((n = await stream.ReadAsync(buffer)) > 0)
-                write(master, buffer[..n], n);
+                for (var i = 0; i < n; i += 8)
+                {
+                    write(master, buffer[i..Math.Min(n, i + 8)], Math.Min(n - i, 8));
+                    await Task.Delay(20);
+                }
         });
 
         using var host = MineLiaHost.Build([]);

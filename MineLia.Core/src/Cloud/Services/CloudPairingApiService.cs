@@ -98,12 +98,14 @@ public class CloudPairingApiService
             isSuccess = response.IsSuccessStatusCode;
             text = await response.Content.ReadAsStringAsync(cancellationToken);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
         catch (Exception ex)
         {
+            // The client's own timeout also ends in a cancellation; with the caller's token
+            // untouched it is a transport failure like any other.
             throw new CloudHttpException(ex.Message, ex);
         }
 
@@ -121,8 +123,16 @@ public class CloudPairingApiService
         }
 
         // A body of "null" or an empty body deserializes to null and is reported as a status-less
-        // failure.
-        var result = JsonConvert.DeserializeObject<T>(text);
+        // failure. A body that is not JSON at all carries the status the server answered with.
+        T? result;
+        try
+        {
+            result = JsonConvert.DeserializeObject<T>(text);
+        }
+        catch (JsonException)
+        {
+            throw new CloudHttpException("Invalid response from server.", statusCode);
+        }
 
         if (result is null)
             throw new CloudHttpException("Invalid response from server.", (HttpStatusCode?)null);

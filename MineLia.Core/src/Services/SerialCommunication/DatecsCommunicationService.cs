@@ -107,8 +107,8 @@ namespace MineLia.Services.SerialCommunication
             var readCommand = DatecsCommandGenerator.GenerateCommand(sequence, DatecsCommands.PROGRAM_ITEM.Code, DatecsCommandDataGenerator.GenerateProgramItemReadData(pluSale.PluNumber));
             var itemResponse = await ExecuteAndParseResponseAsync(sequence, readCommand, DatecsCommands.PROGRAM_ITEM.Timeout);
 
-            // Index 13 (the name) is the highest field read below, so at least 14 entries are
-            // needed. The check asks for 15.
+            // Index 13 (the name) is the highest field read below. The last entry is the status
+            // block between the final TAB and the ETX, so 14 fields make 15 entries.
             if (itemResponse.ResponseData.Length < 15)
                 throw new DeviceException("Invalid PROGRAM_ITEM response: insufficient data fields.", itemResponse.ResponseCode);
 
@@ -506,12 +506,9 @@ namespace MineLia.Services.SerialCommunication
                 {
                     if (bytes[i] == 0x09) // TAB separator
                     {
-                        // Empty fields between consecutive TABs are skipped, not kept as empty
-                        // strings. A blank field in the middle of a reply therefore shifts every
-                        // later field down one index, which matters to the fixed-index readers in
-                        // this class.
-                        if (i > start)
-                            fields.Add(global::System.Text.Encoding.ASCII.GetString(bytes.AsSpan(start, i - start)));
+                        // Empty fields between consecutive TABs are kept as empty strings, so every
+                        // later field stays at the index the fixed-index readers in this class use.
+                        fields.Add(global::System.Text.Encoding.ASCII.GetString(bytes.AsSpan(start, i - start)));
 
                         start = i + 1;
                     }

@@ -371,6 +371,9 @@ namespace MineLia.Desktop.Transport.Linux.Services
             try
             {
                 var buffer = new byte[1024];
+                // Frame state outlives one read, so a message that arrives over two reads stays
+                // one frame.
+                var currentFrame = new List<byte>();
 
                 // Any of these conditions going false ends the loop. That includes StopListening
                 // and DisconnectCore clearing IsConnected.
@@ -396,11 +399,7 @@ namespace MineLia.Desktop.Transport.Linux.Services
                             var receivedBytes = new byte[bytesRead];
                             Array.Copy(buffer, receivedBytes, bytesRead);
 
-                            // Frame state is local to one read, so every chunk starts with an
-                            // empty frame and the bytes left at its end are emitted as their own
-                            // frame.
                             var frames = new List<byte[]>();
-                            var currentFrame = new List<byte>();
 
                             // Control bytes 0x10–0x19 separate frames and are dropped; every run of other bytes
                             // becomes one frame.
@@ -425,11 +424,17 @@ namespace MineLia.Desktop.Transport.Linux.Services
                                 }
                             }
 
-                            // Trailing bytes with no closing delimiter are still emitted as a
-                            // frame for this chunk.
+                            // Trailing bytes with no closing delimiter end the frame once the
+                            // line stays quiet for one 50 ms poll; bytes arriving by then are read
+                            // into the same frame.
                             if (currentFrame.Count > 0)
                             {
-                                frames.Add(currentFrame.ToArray());
+                                await Task.Delay(50, cancellationToken);
+                                if (_serialPort.BytesToRead <= 0)
+                                {
+                                    frames.Add(currentFrame.ToArray());
+                                    currentFrame.Clear();
+                                }
                             }
 
                             foreach (var frame in frames)

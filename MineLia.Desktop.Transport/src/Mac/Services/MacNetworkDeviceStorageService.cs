@@ -8,8 +8,8 @@ namespace MineLia.Desktop.Transport.Mac.Services;
 public class MacNetworkDeviceStorageService : DeviceStorageService, INetworkDeviceStorageService
 {
     /// <summary>
-    /// Declared with new, so it hides the base event: subscribers through a DeviceStorageService
-    /// reference are not raised here.
+    /// The event of INetworkDeviceStorageService; DeviceStorageService declares none, so new hides
+    /// nothing.
     /// </summary>
     public new event EventHandler? InitializationCompleted;
 

@@ -340,6 +340,8 @@ public class MacSerialService : ISerialService
     private async Task ListenLoopAsync(CancellationToken cancellationToken)
     {
         var buffer = new byte[1024];
+        // Frame state outlives one read, so a record that arrives over two reads stays one frame.
+        var currentFrame = new List<byte>();
         var lostConnection = false;
         try
         {
@@ -353,11 +355,13 @@ public class MacSerialService : ISerialService
                 var bytesRead = read(fd, buffer, (nuint)buffer.Length);
                 if (bytesRead > 0)
                 {
-                    DispatchReceived(buffer, (int)bytesRead);
+                    DispatchReceived(buffer, (int)bytesRead, currentFrame);
+                    await Task.Delay(20, cancellationToken);
                 }
                 else if (bytesRead == 0)
                 {
                     // Non-blocking port with nothing to read yet — yield and poll again.
+                    DispatchReceived(buffer, 0, currentFrame);
                     await Task.Delay(20, cancellationToken);
                 }
                 else
@@ -365,6 +369,7 @@ public class MacSerialService : ISerialService
                     var err = Marshal.GetLastPInvokeError();
                     if (err == EINTR || err == EAGAIN)
                     {
+                        DispatchReceived(buffer, 0, currentFrame);
                         await Task.Delay(20, cancellationToken);
                     }
                     else
@@ -398,12 +403,12 @@ public class MacSerialService : ISerialService
 
     /// <summary>
     /// Splits an inbound chunk at the 0x10-0x19 delimiter bytes so each inbound
-    /// record is logged/parsed separately.
+    /// record is logged/parsed separately. Reads come 20 ms apart, so an empty read
+    /// (count 0) means the line went quiet and ends the pending frame.
     /// </summary>
-    private void DispatchReceived(byte[] buffer, int count)
+    private void DispatchReceived(byte[] buffer, int count, List<byte> current)
     {
         var frames = new List<byte[]>();
-        var current = new List<byte>();
 
         for (int i = 0; i < count; i++)
         {
@@ -421,7 +426,11 @@ public class MacSerialService : ISerialService
                 current.Add(value);
             }
         }
-        if (current.Count > 0) frames.Add(current.ToArray());
+        if (count == 0 && current.Count > 0)
+        {
+            frames.Add(current.ToArray());
+            current.Clear();
+        }
 
         foreach (var frame in frames)
         {
