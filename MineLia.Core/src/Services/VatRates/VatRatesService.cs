@@ -101,7 +101,7 @@ public sealed partial class VatRatesService : ObservableObject
         var declared = await GetDeclaredRatesAsync();
         // With no declared rates, the check falls back to whether the reading can issue fiscal
         // receipts at all. If it cannot, every allowed rate is reported missing, so the state is
-        // never Compliant in that case.
+        // never Configured in that case.
         IReadOnlyList<decimal> missing = declared is not null
             ? VatRatesCompliance.MissingDeclaredRates(summary, declared)
             : VatRatesCompliance.CanIssueFiscalReceipts(summary)
